@@ -60,6 +60,27 @@ public static class CompatibilityChecks
         { return new(null, $"Could not read OpenXR Toolkit settings: {e.Message}"); }
     }
 
+    /// <summary>
+    /// Findings for VectorXR's saved settings (JSON version 3) beside OpenXR Toolkit's Turbo state.
+    /// VectorXR suppresses its own Turbo while its FG runs, so only retained VectorXR Turbo beside
+    /// another provider conflicts with Toolkit Turbo.
+    /// </summary>
+    public static List<CompatibilityIssue> Evaluate(GamePreset game, string vectorSettingsJson, ToolkitTurboState toolkit)
+    {
+        JsonNode? settings;
+        try { settings = JsonNode.Parse(vectorSettingsJson); }
+        catch (System.Text.Json.JsonException) { settings = null; }
+        if (settings is not JsonObject || settings["version"] is not JsonValue version || !version.TryGetValue<int>(out var number) || number != 3)
+            return [new(false, "VectorXR settings use an unknown format, so compatibility was not checked.", true)];
+        bool vectorTurbo = settings["modules"]?["turbo"]?["enabled"] is JsonValue turbo && turbo.TryGetValue<bool>(out var on) && on;
+        if (toolkit.Enabled is null) return [new(false, toolkit.Detail, true)];
+        if (toolkit.Enabled == true && game.Provider == ProviderId.VectorXR)
+            return [new(false, "Toolkit Turbo is enabled. Review its pacing override before testing VectorXR FG.", true)];
+        if (toolkit.Enabled == true && game.KeepVectorFeatures && vectorTurbo)
+            return [new(true, "Toolkit Turbo and retained VectorXR Turbo are both enabled. Turn one off, save, then Rescan setup.")];
+        return [new(false, toolkit.Detail)];
+    }
+
     public static List<CompatibilityIssue> Read(GamePreset game, string vectorPath,
         IReadOnlyList<LayerRegistration> layers)
     {

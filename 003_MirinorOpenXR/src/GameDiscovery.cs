@@ -14,7 +14,7 @@ public static class GameDiscovery
     private struct FileInformation
     {
         public uint Attributes;
-        public FILETIME Created, Accessed, Written;
+        public System.Runtime.InteropServices.ComTypes.FILETIME Created, Accessed, Written;
         public uint Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow;
     }
     [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -9,12 +9,9 @@ public interface ISwitchHost
 {
     string TraySettingsPath { get; }
     string VectorSettingsPath { get; }
-    /// <summary>
-    /// The tig3r folder sits beside the tray settings file.
-    /// </summary>
-    string Tig3rSettingsPath { get => Path.Combine(Path.GetDirectoryName(TraySettingsPath)!, "tig3r", "ofxr-bridge.ini"); }
-    string Tig3rGameSettingsPath(GamePreset game) => Tig3rConfiguration.GamePath(Tig3rSettingsPath, game.Executable);
-    IEnumerable<string> Tig3rConfigurationPaths() => [Tig3rSettingsPath, .. Tig3rConfiguration.Profiles(Tig3rSettingsPath)];
+    string Tig3rSettingsPath { get; }
+    string Tig3rGameSettingsPath(GamePreset game);
+    IEnumerable<string> Tig3rConfigurationPaths();
     IReadOnlyList<LayerRegistration> Layers();
     void RequireIdle(IEnumerable<GamePreset> games);
     string? RunningTray();
@@ -65,6 +62,9 @@ public sealed class WindowsHost : ISwitchHost
                 "ofxr-bridge", "ofxr-bridge.ini");
         }
     }
+
+    public string Tig3rGameSettingsPath(GamePreset game) => Tig3rConfiguration.GamePath(Tig3rSettingsPath, game.Executable);
+    public IEnumerable<string> Tig3rConfigurationPaths() => [Tig3rSettingsPath, .. Tig3rConfiguration.Profiles(Tig3rSettingsPath)];
 
     public string VectorSettingsPath
     {

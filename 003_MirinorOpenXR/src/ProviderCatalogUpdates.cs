@@ -9,7 +9,7 @@ public static class ProviderCatalogUpdates
     public const string FileName = "MIRINOR-OpenXR-FG-Switcher.providers-v2.json";
     public const string LegacyFileName = "MIRINOR-OpenXR-FG-Switcher.providers.json";
     public const string CacheFileName = "provider-catalog-v2.signed.json";
-    public const string Feed = "https://downloads.example/otherdata/tools/MIRINOR-OpenXR-FG-Switcher.providers-v2.json";
+    public const string Feed = "https://switcher-downloads.example/otherdata/tools/MIRINOR-OpenXR-FG-Switcher.providers-v2.json";
     /// <summary>
     /// 6 MiB, applied both to the download and to the saved cache.
     /// </summary>

@@ -18,11 +18,11 @@ public static class ProviderPaths
 
         string full = Path.GetFullPath(path)
             .TrimEnd(Path.DirectorySeparatorChar);
-        string? root = Path.GetPathRoot(full);
-        // Only drive-letter roots such as "D:\" pass; UNC shares fail the length or colon test.
-        // "D:\OpenXR Mods\" trims to "D:\OpenXR Mods" (14 chars > 3), while "D:\" alone trims to
-        // "D:" and is refused.
-        if (root is null || root.Length != 3 || root[1] != ':'
+        string? root = full.Length == 0 ? null : Path.GetPathRoot(full);
+        // Only drive-letter roots such as "D:\" and the Unix root "/" pass; UNC shares fail the
+        // length or colon test. "D:\OpenXR Mods\" trims to "D:\OpenXR Mods" (14 chars > 3), while
+        // "D:\" alone trims to "D:" and is refused, as "/" alone trims to "" and is.
+        if (root is null || (root.Length != 3 || root[1] != ':') && root != "/"
             || full.Length <= root.Length)
             throw new InvalidDataException(
                 "Choose a folder on a local drive, not a drive root or network share.");

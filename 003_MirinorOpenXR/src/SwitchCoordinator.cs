@@ -65,7 +65,7 @@ public sealed class SwitchCoordinator(
             // Nothing is written if anything changed since the caller read the fingerprint.
             if (Fingerprint() != observedFingerprint)
                 throw new InvalidOperationException("Provider settings or layers changed outside MIRINOR. Refresh and review before applying.");
-            if (game.Provider != ProviderId.Default &&
+            if (game.Provider != ProviderId.Off &&
                 (selected is null || selected.Provider != game.Provider))
                 throw new InvalidOperationException("Install or select a verified provider version first.");
             if (selected is not null) ja(selected);
@@ -175,7 +175,7 @@ public sealed class SwitchCoordinator(
                     AddFile(journal, nativeTarget, prepared);
                 }
             }
-            if (selected?.Provider is ProviderId.OpenComposite or ProviderId.OpenVrMirror)
+            if (selected?.Provider is ProviderId.Djules or ProviderId.Elliott)
             {
                 var presetPath = iy.PresetPath(game.Id, selected.Provider, selected.Version);
                 var saved = File.Exists(presetPath) ? File.ReadAllText(presetPath) : "";
