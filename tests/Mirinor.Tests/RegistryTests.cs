@@ -60,8 +60,8 @@ public class RegistryTests
 
     private static int Helper(params string[] args)
     {
-        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "MIRINOR OpenXR FG Switcher.LayerHelper.exe")) { UseShellExecute = false };
-        foreach (var arg in args) start.ArgumentList.Add(arg);
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "MIRINOR OpenXR FG Switcher.LayerHelper.exe"),
+            string.Join(" ", args.Select(arg => "\"" + arg + "\""))) { UseShellExecute = false };
         using var process = Process.Start(start)!;
         process.WaitForExit();
         return process.ExitCode;

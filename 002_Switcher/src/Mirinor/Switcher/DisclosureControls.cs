@@ -167,7 +167,7 @@ internal sealed class DisclosureToggle : Button
         // darker gray on a light one.
         Color foreground = Enabled ? ForeColor : BackColor.GetBrightness() < .5f ? Color.FromArgb(163, 182, 191) : Color.FromArgb(95, 112, 120);
         // A 30-pixel arrow column at 96 DPI, scaled with the control's DPI: 144 DPI gives 45.
-        int indicatorWidth = (int)Math.Round(30 * DeviceDpi / 96F);
+        int indicatorWidth = (int)Math.Round(30 * e.Graphics.DpiX / 96F);
         TextRenderer.DrawText(e.Graphics, Expanded ? "▾" : "▸", Font, new Rectangle(0, 0, indicatorWidth, Height), foreground, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         // NoPrefix matches UseMnemonic being off. Long titles end in an ellipsis, 8 pixels from
         // the right edge. The width never goes negative on a narrow button.

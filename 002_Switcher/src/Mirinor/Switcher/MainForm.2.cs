@@ -13,7 +13,7 @@ public sealed partial class MainForm : Form
         void update()
         {
             // Places the button over the combo's right end and matches its height. The handlers
-            // above re-place it whenever size, text, font, DPI or parent change.
+            // above re-place it whenever size, text, font or parent change.
             button.Location = new Point(combo.Left + combo.Width - button.Width, combo.Top);
             button.Height = combo.Height;
         }
@@ -21,7 +21,6 @@ public sealed partial class MainForm : Form
         combo.MarginChanged += (_, _) => update();
         button.FontChanged += (_, _) => update();
         button.TextChanged += (_, _) => update();
-        button.DpiChangedAfterParent += (_, _) => update();
         button.ParentChanged += (_, _) => update();
         update();
     }
@@ -77,7 +76,7 @@ public sealed partial class MainForm : Form
         state.SelectedGameId = loadedGame?.Id;
         loading = true;
         // With no game loaded, the "None" radio is checked.
-        foreach (var pair in choices) pair.Value.Checked = pair.Key == (loadedGame?.Provider ?? ProviderId.None);
+        foreach (var pair in choices) pair.Value.Checked = pair.Key == (loadedGame?.Provider ?? ProviderId.Off);
         keepVector.Checked = loadedGame?.KeepVectorFeatures == true;
         PopulateVersions();
         PopulateSettings();
@@ -107,12 +106,12 @@ public sealed partial class MainForm : Form
 
     private void PopulateSettings()
     {
-        var provider = loadedGame?.Provider ?? ProviderId.None;
+        var provider = loadedGame?.Provider ?? ProviderId.Off;
         var settings = loadedGame?.For(provider) ?? new EngineSettings();
         method.Items.Clear(); multiplier.Items.Clear(); quality.Items.Clear(); scale.Items.Clear();
         // Records which provider the method list was built for.
         method.Tag = provider;
-        if (provider == ProviderId.NativeDlss)
+        if (provider == ProviderId.VectorXR)
         {
             method.Items.AddRange(["interpolate", "extrapolate"]);
             multiplier.Items.AddRange(["dynamic", "auto", "2x", "3x", "4x"]);
@@ -127,8 +126,8 @@ public sealed partial class MainForm : Form
         }
         else
         {
-            method.Items.AddRange(provider == ProviderId.XrChase ? ["nvidia", "fidelityfx", "vectors", "dlss", "hybrid", "extrapolate"] : ["nvidia", "fidelityfx"]);
-            multiplier.Items.AddRange(provider == ProviderId.XrChase ? ["2x", "3x", "auto"] : (DjulesFourXSelected() ? ["2x", "3x", "4x"] : ["2x", "3x"]));
+            method.Items.AddRange(provider == ProviderId.Elliott ? ["nvidia", "fidelityfx", "vectors", "dlss", "hybrid", "extrapolate"] : ["nvidia", "fidelityfx"]);
+            multiplier.Items.AddRange(provider == ProviderId.Elliott ? ["2x", "3x", "auto"] : (DjulesFourXSelected() ? ["2x", "3x", "4x"] : ["2x", "3x"]));
             quality.Items.AddRange(["fast", "medium", "slow"]);
         }
         method.Width = provider == ProviderId.Tig3r ? 240 : 185;
@@ -155,16 +154,16 @@ public sealed partial class MainForm : Form
         overlayMultiplier.Checked = settings.OverlayMultiplier;
         overlayHybrid.Checked = settings.OverlayHybridStatus;
         foreach (var c in new Control[] { method, multiplier, quality })
-            c.Parent.Visible = provider != ProviderId.None;
-        overlay.Visible = provider == ProviderId.NativeDlss;
+            c.Parent.Visible = provider != ProviderId.Off;
+        overlay.Visible = provider == ProviderId.VectorXR;
         overlayPosition.Parent.Visible = ProviderInfo.IsOfxr(provider);
         scale.Parent.Visible = ProviderInfo.IsOfxr(provider);
-        preferFps.Visible = provider is ProviderId.Djules or ProviderId.XrChase;
+        preferFps.Visible = provider is ProviderId.Djules or ProviderId.Elliott;
         lowerVram.Visible = ProviderInfo.IsOfxr(provider);
         lowerVram.Text = provider == ProviderId.Tig3r ? "Fast mode" : "Reduce VRAM use";
         hints.SetToolTip(lowerVram, provider == ProviderId.Tig3r ? "Uses private synthesis textures and fewer swapchains. Can reduce VRAM or latency; performance varies by mode and game. Has no effect on Luke Ross AFW." : "Use the provider's reduced-VRAM mode.");
-        keepVector.Visible = provider != ProviderId.NativeDlss;
-        advanced.Visible = provider is ProviderId.NativeDlss or ProviderId.Tig3r;
+        keepVector.Visible = provider != ProviderId.VectorXR;
+        advanced.Visible = provider is ProviderId.VectorXR or ProviderId.Tig3r;
         apply.Enabled = loadedGame is not null;
         UpdateCapabilityControls();
     }
@@ -229,16 +228,16 @@ public sealed partial class MainForm : Form
 
     private void UpdateCapabilityControls()
     {
-        var provider = loadedGame?.Provider ?? ProviderId.None;
-        bool dlss = (provider is ProviderId.XrChase or ProviderId.Tig3r) && method.SelectedItem as string == "dlss";
-        bool ofxr = provider is ProviderId.Djules or ProviderId.XrChase;
+        var provider = loadedGame?.Provider ?? ProviderId.Off;
+        bool dlss = (provider is ProviderId.Elliott or ProviderId.Tig3r) && method.SelectedItem as string == "dlss";
+        bool ofxr = provider is ProviderId.Djules or ProviderId.Elliott;
         // Any multiplier above 2x, or "auto", on an OFXR provider forces Prefer FPS on and locks
         // the box.
         bool multiFrame = ofxr && multiplier.SelectedItem as string is "3x" or "4x" or "auto";
         if (multiFrame) preferFps.Checked = true;
         preferFps.Enabled = !busy && !multiFrame;
         preferFps.Text = multiFrame ? "Prefer FPS over latency (required)" : "Prefer FPS over latency";
-        quality.Parent.Visible = provider == ProviderId.NativeDlss
+        quality.Parent.Visible = provider == ProviderId.VectorXR
             || provider == ProviderId.Tig3r && Tig3rConfiguration.UsesOpticalFlow(method.SelectedItem as string ?? "")
             || ofxr && method.SelectedItem as string == "nvidia";
         scale.Parent.Visible = provider == ProviderId.Tig3r
@@ -310,7 +309,7 @@ public sealed partial class MainForm : Form
         // Choosing "off" turns the overlay off but keeps the last real OverlayPosition, so turning
         // it back on restores that corner.
         if (ProviderInfo.IsOfxr(loadedGame.Provider) && overlayPosition.SelectedItem is string position) { settings.Overlay = position != "off"; if (settings.Overlay) settings.OverlayPosition = position; }
-        else if (loadedGame.Provider == ProviderId.NativeDlss) settings.Overlay = overlay.Checked;
+        else if (loadedGame.Provider == ProviderId.VectorXR) settings.Overlay = overlay.Checked;
         settings.PreferFps = preferFps.Checked; settings.LowerVram = lowerVram.Checked;
         if (loadedGame.Provider == ProviderId.Djules)
         {
@@ -334,12 +333,12 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Null when no provider is chosen or the selected version has no installation.
     /// </summary>
-    private Installation? SelectedInstallation() => loadedGame is null || loadedGame.Provider == ProviderId.None ? null : state.Installations.FirstOrDefault(i => i.Provider == loadedGame.Provider && i.Version == versions[loadedGame.Provider].SelectedItem as string);
+    private Installation? SelectedInstallation() => loadedGame is null || loadedGame.Provider == ProviderId.Off ? null : state.Installations.FirstOrDefault(i => i.Provider == loadedGame.Provider && i.Version == versions[loadedGame.Provider].SelectedItem as string);
 
     private CatalogRelease? SelectedRelease()
     {
-        var provider = loadedGame?.Provider ?? ProviderId.None;
-        return provider == ProviderId.None ? null : providers.Catalog.Document.Releases.FirstOrDefault(r => r.Provider == provider && r.Version == versions[provider].SelectedItem as string);
+        var provider = loadedGame?.Provider ?? ProviderId.Off;
+        return provider == ProviderId.Off ? null : providers.Catalog.Document.Releases.FirstOrDefault(r => r.Provider == provider && r.Version == versions[provider].SelectedItem as string);
     }
 
     private async Task ApplySelected()
@@ -357,7 +356,7 @@ public sealed partial class MainForm : Form
         // baseline.
         if (observed.Length == 0) throw new InvalidOperationException("Rescan setup the current setup before applying.");
         // With no provider chosen, nothing is injected, so the executable need not exist.
-        if (loadedGame.Provider != ProviderId.None && !File.Exists(loadedGame.Executable))
+        if (loadedGame.Provider != ProviderId.Off && !File.Exists(loadedGame.Executable))
             throw new IOException("The selected game executable is missing. Add its current executable.");
         var installation = SelectedInstallation();
         // Capabilities are checked only when the chosen version is installed. Otherwise the
@@ -371,7 +370,7 @@ public sealed partial class MainForm : Form
         // Replaces the baseline with the post-apply fingerprint, so the next apply starts from the
         // setup this one produced.
         observed = coordinator.Fingerprint();
-        SetStatus("Ready for next launch: " + ProviderInfo.NameOf(loadedGame.Provider) + (loadedGame.KeepVectorFeatures && loadedGame.Provider != ProviderId.NativeDlss ? " + VectorXR enhancements" : "") + ". Start " + loadedGame.Name + " normally. Use the provider overlay to verify generation.");
+        SetStatus("Ready for next launch: " + ProviderInfo.NameOf(loadedGame.Provider) + (loadedGame.KeepVectorFeatures && loadedGame.Provider != ProviderId.VectorXR ? " + VectorXR enhancements" : "") + ". Start " + loadedGame.Name + " normally. Use the provider overlay to verify generation.");
     }
 
     private List<CompatibilityIssue> ReadCompatibility()

@@ -109,7 +109,7 @@ public sealed partial class MainForm:Form{
     async Task Run(Func<Task> action,Action<Exception>? onFailure=null){
         // The busy flag rejects nested runs. Only the controls collected here are enabled again
         // afterwards, skipping any that were disposed meanwhile.
-        if(busy)return;busy=true;RefreshPollingMode();var disabled=new List<Control>();CollectEnabled(this,disabled);
+        if(busy)return;busy=true;RefreshPollingMode();var disabled=new List<Control>();LockInputs(this,disabled);
         // When onFailure is given, it replaces the message box. In preview no box is shown.
         try{await action();}catch(Exception error){storage.Log(error.ToString());SetStatus(error.Message);if(onFailure!=null)onFailure(error);else if(!preview){Restore();CenteredMessageBox.Show(this,error.Message,Text,MessageBoxButtons.OK,MessageBoxIcon.Information);}}
         finally{busy=false;foreach(var control in disabled)if(!control.IsDisposed)control.Enabled=true;
@@ -121,7 +121,7 @@ public sealed partial class MainForm:Form{
         void Paint(Control c){c.BackColor=c is Button||c is ComboBox?button:bg;c.ForeColor=text;if(c is Button b)b.FlatAppearance.BorderColor=ColorTranslator.FromHtml(light?"#a9bdc8":"#304a53");foreach(Control child in c.Controls)Paint(child);}Paint(this);
         // Surfaces are painted after the recursive pass so their card color overrides the
         // background. Buttons and combo boxes keep their button color.
-        foreach(var surface in surfaces){surface.BackColor=card;foreach(Control child in surface.Controls)if(child is not Button&&child is not ComboBox)child.BackColor=card;}
+        foreach(var surface in surfaces){surface.BackColor=card;foreach(Control child in surface.Controls)if(child is not System.Windows.Forms.Button&&child is not ComboBox)child.BackColor=card;}
         apply.BackColor=teal;apply.ForeColor=light?Color.White:bg;apply.Font=new Font("Segoe UI",10F,FontStyle.Bold);
         foreach(var b in navigation.Where(b=>b.Tag as string=="theme"))b.Text=light?"Use dark appearance":"Use light appearance";
         // Preview never saves the theme to state.
@@ -179,7 +179,7 @@ public sealed partial class MainForm:Form{
         // touches loadedGame. With no loaded game, a placeholder preset named Cleanup is used
         // instead.
         var disabled=Json.Read<GamePreset>(Json.Write(loadedGame??new GamePreset{Name="Cleanup"}));
-        disabled.Provider=ProviderId.None;disabled.KeepVectorFeatures=false;
+        disabled.Provider=ProviderId.Off;disabled.KeepVectorFeatures=false;
         // A failed cleanup still closes the app. Recovery records are kept and nothing more is
         // changed.
         try{await coordinator.Apply(state,disabled,null,coordinator.Fingerprint());}
@@ -199,43 +199,14 @@ public sealed partial class MainForm:Form{
         // The applied setup is used only when it was verified and belongs to the loaded game.
         bool applied=appliedVerified&&state.AppliedSetup?.Id==loadedGame.Id;
         var setup=Json.Read<GamePreset>(Json.Write(applied?state.AppliedSetup!:loadedGame));
-        using NotesForm form=new(storage,setup,setup.Provider==ProviderId.None?"Off"
+        using NotesForm form=new(storage,setup,setup.Provider==ProviderId.Off?"Off"
             :setup.Versions.GetValueOrDefault(setup.Provider,"Unknown"),
             OpenXrRegistry.Runtime(),state.LightTheme,applied);form.ShowDialog(this);
     }
     protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e);WindowTheme.Caption(this,state.LightTheme);}
-    public void SavePreview(string path){using var bitmap=new Bitmap(Width,Height);DrawToBitmap(bitmap,new Rectangle(Point.Empty,Size));bitmap.Save(path);}
+    public void SavePreview(string path){using var bitmap=new Bitmap(Width,Height);this.DrawScreenToBitmap(bitmap,new Rectangle(Point.Empty,Size));bitmap.Save(path);}
     public Task SaveBusyPreview(string path){if(!preview)throw new InvalidOperationException("Busy preview is only available in UI smoke mode.");
         return Run(()=>{SavePreview(path);return Task.CompletedTask;});}
-    internal async Task VerifyExitPreview(string output,string scenario){
-        var stowedPreset=new GamePreset{Name="Stowed"};
-        // In the ready scenario the checkpoint is one above BridgeVersion. checkpointPreserved
-        // then requires the saved value to be at least that high.
-        int? doneUntil=scenario=="ready"?state.BridgeVersion+1:null;
-        state.BridgeReadyUntil=doneUntil;if(scenario=="stowed")state.Games.Add(stowedPreset);
-        // This gives a payload of 2 MiB (2_097_152) up to just under 7 MiB (7_340_032), plus
-        // 40,000 to 59,999 tabs. Its length and the ENDMARKER suffix show whether the text was
-        // truncated.
-        int size=new Random().Next(2_097_152,7_340_032);
-        state.BridgeDiagnostics="2026-05-20 13:20:00\n"+
-            new string('\t',Random.Shared.Next(40000,60000))+
-            "A".PadRight(size,'A')+"ENDMARKER";
-        int validationLength=state.BridgeDiagnostics.Length;
-        try{
-            SaveControls(takeOwnership:false);
-            string savedDiagnostics=state.BridgeDiagnostics;
-            if(savedDiagnostics?.Length!=validationLength||
-               !savedDiagnostics.EndsWith("ENDMARKER",StringComparison.Ordinal))
-                throw new InvalidOperationException("Large VectorXR diagnostics were truncated before persistence.");
-            await RequestExit();
-            var saved=Json.Read<AppState>(File.ReadAllText(Path.Combine(storage.Root,"state.json")));
-            bool stowedPreserved=scenario!="stowed"||saved.Games.Any(g=>g.Id==stowedPreset.Id);
-            bool checkpointPreserved=doneUntil==null||saved.BridgeReadyUntil>=doneUntil;
-            File.WriteAllText(output,
-                $"scenario={scenario};saveBefore=true;exitRequested=true;stowedPreserved={stowedPreserved};checkpointPreserved={checkpointPreserved}");
-            Close();
-        }finally{if(doneUntil==null)state.BridgeReadyUntil=null;if(scenario=="stowed")state.Games.RemoveAll(g=>g.Id==stowedPreset.Id);}
-    }
     void ChooseModFolder(){
         using var dialog=new Form{Text="Mod installation folder",Font=Font,ClientSize=new Size(720,360),
             MinimumSize=new Size(650,390),StartPosition=FormStartPosition.CenterParent,MinimizeBox=false,MaximizeBox=false};

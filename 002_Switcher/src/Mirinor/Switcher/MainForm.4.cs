@@ -38,7 +38,7 @@ public sealed partial class MainForm : Form
         // Compatibility counts only outside preview, with a game loaded, and when VectorXR is
         // selected or the game keeps VectorXR features.
         PresentCompatibility(issues, !preview && loadedGame is not null
-            && (selected == ProviderId.VectorXr || loadedGame.KeepVectorFeatures));
+            && (selected == ProviderId.VectorXR || loadedGame.KeepVectorFeatures));
 
         bool vectorPendingRemoval = providers.VectorRemovalPending;
         bool matches = SetupSelection.MatchesApplied(state, loadedGame, appliedVerified);
@@ -49,14 +49,14 @@ public sealed partial class MainForm : Form
             ? "Off • baseline setup"
             : ProviderInfo.NameOf(selected) + " settings";
         if (SelectedRelease()?.Prerelease == true) settingsHeading.Text += " • Beta";
-        vectorProfile.Visible = selected is ProviderId.VectorXr or ProviderId.Tig3rmast3rForcedVsync;
+        vectorProfile.Visible = selected is ProviderId.VectorXR or ProviderId.Tig3r;
         vectorProfile.Text = loadedGame is null
             ? "Add a game preset to create its VectorXR profile."
             : $"Game profile: {loadedGame.Name}\nExecutable: {Path.GetFileName(loadedGame.Executable)}\nLocation: {Path.GetDirectoryName(loadedGame.Executable)}";
         hints.SetToolTip(vectorProfile, "Apply creates or updates this game's FG profile. VectorXR matches the executable name, not the folder.");
         // Must follow the generic VectorXR text above, because it overwrites both the label and
         // its tooltip for this provider.
-        if (selected == ProviderId.Tig3rmast3rForcedVsync)
+        if (selected == ProviderId.Tig3r)
         {
             vectorProfile.Text = loadedGame is null
                 ? "Add a game preset to create its tig3rmast3r profile."
@@ -64,15 +64,15 @@ public sealed partial class MainForm : Form
             hints.SetToolTip(vectorProfile, "Apply updates the native executable-based profile. Advanced settings are preserved. Desktop provider settings edit defaults; F10 edits the running game's profile.");
         }
         installationDetails.SetTitle(selected == ProviderId.Off ? "Setup details" : "Manage installation");
-        moreOptions.Visible = selected != ProviderId.VectorXr;
+        moreOptions.Visible = selected != ProviderId.VectorXR;
         moreOptions.SetTitle("More options" + (loadedGame?.KeepVectorFeatures == true ? " • VectorXR features on" : ""));
-        advanced.Text = selected == ProviderId.Tig3rmast3rForcedVsync ? "Provider settings…" : "Start VectorXR app";
-        advanced.Parent!.Visible = selected is ProviderId.VectorXr or ProviderId.Tig3rmast3rForcedVsync;
-        hints.SetToolTip(advanced, selected == ProviderId.Tig3rmast3rForcedVsync
+        advanced.Text = selected == ProviderId.Tig3r ? "Provider settings…" : "Start VectorXR app";
+        advanced.Parent!.Visible = selected is ProviderId.VectorXR or ProviderId.Tig3r;
+        hints.SetToolTip(advanced, selected == ProviderId.Tig3r
             ? "Open the provider's actual desktop settings without arming it. Desktop edits change defaults when no game is active; F10 edits the running game's profile. Close the editor and Rescan before applying in MIRINOR."
             : "Open full settings without applying FG. Close the editor and Rescan setup before applying here.");
         offHint.Visible = selected == ProviderId.Off;
-        coexistHint.Visible = selected != ProviderId.VectorXr;
+        coexistHint.Visible = selected != ProviderId.VectorXR;
 
         foreach (var pair in choices)
         {
@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
                 ? (state.LightTheme ? Color.FromArgb(40, 95, 190) : Color.FromArgb(125, 182, 255))
                 : (isApplied ? WindowTheme.Accent(state.LightTheme) : Color.FromArgb(90, 115, 125));
             // Pending removal outranks "applied". Off is never reported as installed.
-            providerStatus[pair.Key].Text = pair.Key == ProviderId.VectorXr && vectorPendingRemoval
+            providerStatus[pair.Key].Text = pair.Key == ProviderId.VectorXR && vectorPendingRemoval
                 ? "Removal pending"
                 : isApplied ? "✓ APPLIED" : pair.Key == ProviderId.Off ? "Not applied"
                 : state.Installations.Any(i => i.Provider == pair.Key) ? "Installed • Not applied" : "Not installed";
@@ -104,7 +104,7 @@ public sealed partial class MainForm : Form
         }
         foreach (var pair in installButtons)
         {
-            bool pendingRemoval = pair.Key == ProviderId.VectorXr && vectorPendingRemoval;
+            bool pendingRemoval = pair.Key == ProviderId.VectorXR && vectorPendingRemoval;
             // A null or non-string selected version matches no installation, so the button offers
             // a fresh install.
             bool on = !pendingRemoval && state.Installations.Any(i => i.Provider == pair.Key && i.Version == versions[pair.Key].SelectedItem as string);
@@ -114,7 +114,7 @@ public sealed partial class MainForm : Form
                 .Select(i => i.Version).ToHashSet(StringComparer.Ordinal);
             versions[pair.Key].Invalidate();
             pair.Value.Text = pendingRemoval ? "Removal pending"
-                : pair.Key == ProviderId.VectorXr && providers.InstallationRecoveryPending ? "Finish setup"
+                : pair.Key == ProviderId.VectorXR && providers.InstallationRecoveryPending ? "Finish setup"
                 : on ? "Repair / reinstall" : "Download & install";
             // A pending VectorXR removal blocks installing every provider, not only VectorXR.
             pair.Value.Enabled = !busy && !vectorPendingRemoval && !providers.RemovalRecoveryPending && !coordinator.RecoveryPending;
@@ -133,10 +133,10 @@ public sealed partial class MainForm : Form
         apply.ForeColor = apply.Enabled
             ? (state.LightTheme ? Color.White : WindowTheme.Background(false))
             : WindowTheme.Foreground(state.LightTheme);
-        advanced.Enabled = !busy && !needsInstall && selected is ProviderId.VectorXr or ProviderId.Tig3rmast3rForcedVsync
+        advanced.Enabled = !busy && !needsInstall && selected is ProviderId.VectorXR or ProviderId.Tig3r
             && !providers.InstallationRecoveryPending && !providers.RemovalRecoveryPending;
         remove.Visible = selected != ProviderId.Off && !vectorPendingRemoval;
-        remove.Text = selected == ProviderId.VectorXr ? "Uninstall VectorXR…" : "Remove this version…";
+        remove.Text = selected == ProviderId.VectorXR ? "Uninstall VectorXR…" : "Remove this version…";
         remove.Enabled = !busy && !needsInstall && selected != ProviderId.Off && !providerRemoving
             && !providers.InstallationRecoveryPending && !coordinator.RecoveryPending;
         installLocation.Visible = selected != ProviderId.Off;
@@ -147,9 +147,14 @@ public sealed partial class MainForm : Form
             // assumes every provider other than Off has at least one release.
             var target = providers.Catalog.Document.Releases.FirstOrDefault(r => r.Provider == selected
                 && r.Version == versions[selected].SelectedItem as string) ?? providers.Catalog.Latest(selected)!;
-            installLocation.Text = existing is null
-                ? "Next install: " + ProviderPaths.Destination(storage, state, target, state.Installations.FirstOrDefault(i => i.Provider == ProviderId.VectorXr))
-                : "Installed at: " + existing.Directory;
+            // A saved mod folder that is no longer valid here is reported instead of failing the view.
+            try
+            {
+                installLocation.Text = existing is null
+                    ? "Next install: " + ProviderPaths.Destination(storage, state, target, state.Installations.FirstOrDefault(i => i.Provider == ProviderId.VectorXR))
+                    : "Installed at: " + existing.Directory;
+            }
+            catch (InvalidDataException error) { installLocation.Text = "Next install: " + error.Message; }
         }
         // The hints are in priority order: removal first, then unfinished installation, then
         // missing game, conflict, missing install, match, and pending changes.

@@ -70,8 +70,8 @@ public sealed partial class MainForm : Form
         state.ActiveProvider = ProviderId.Off; state.ActiveGameId = loadedGame.Id;
         state.LastAppliedFingerprint = coordinator.Fingerprint(); UpdateCurrentSetup();
         Check(!moreOptions.Expanded && !installationDetails.Expanded, "Secondary sections start collapsed");
-        Check(choices.Count == 5 && choices.ContainsKey(ProviderId.Tig3rMast3r), "Five provider cards include the new standalone fork");
-        choices[ProviderId.Tig3rMast3r].Checked = true;
+        Check(choices.Count == 5 && choices.ContainsKey(ProviderId.Tig3r), "Five provider cards include the new standalone fork");
+        choices[ProviderId.Tig3r].Checked = true;
         Check(method.Items.Count == 7 && method.SelectedItem as string == "ofxr_new" && lowerVram.Text == "Fast mode" && !lowerVram.Checked, "Tig3r exposes seven modes with native factory defaults");
         Check(overlayPosition.Items.Count == 7 && overlayPosition.SelectedItem as string == "elliott_bottom" && setupHint.Text.Contains("Beta"), "Beta status and all native FPS-counter positions are visible");
         moreOptions.SetExpanded(true);
@@ -103,32 +103,32 @@ public sealed partial class MainForm : Form
             SetLight(light); PerformLayout();
             Check(choices.Values.OrderBy(c => c.Left).ToArray().All(c => c.Width > 100),
                 "All five cards retain usable widths, light=" + light);
-            string label = choices[ProviderId.Tig3rMast3r].Text;
-            Font labelFont = choices[ProviderId.Tig3rMast3r].Font;
+            string label = choices[ProviderId.Tig3r].Text;
+            Font labelFont = choices[ProviderId.Tig3r].Font;
             // The label is measured with word wrapping at the card's inner width minus 10 px and
             // must also fit the height minus 6 px. NoPrefix keeps '&' from being treated as a
             // mnemonic marker.
-            Size measured = TextRenderer.MeasureText(label, labelFont, new(choices[ProviderId.Tig3rMast3r].ClientSize.Width - 10, 0),
+            Size measured = TextRenderer.MeasureText(label, labelFont, new(choices[ProviderId.Tig3r].ClientSize.Width - 10, 0),
                 TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
-            Check(measured.Width <= choices[ProviderId.Tig3rMast3r].ClientSize.Width - 10 &&
-                measured.Height <= choices[ProviderId.Tig3rMast3r].ClientSize.Height - 6,
+            Check(measured.Width <= choices[ProviderId.Tig3r].ClientSize.Width - 10 &&
+                measured.Height <= choices[ProviderId.Tig3r].ClientSize.Height - 6,
                 "Full tig3rmast3r card label fits at compact width, light=" + light);
             SavePreview(Path.Combine(output, light ? "tig3r-options-light.png" : "tig3r-options-dark.png"));
         }
         // This installation record points into the output folder. It exists only for the
         // Applied-status check and is removed again straight after it.
-        var tigFixture = new Installation(ProviderId.Tig3rMast3r,
-            providers.Catalog.Latest(ProviderId.Tig3rMast3r).Version,
+        var tigFixture = new Installation(ProviderId.Tig3r,
+            providers.Catalog.Latest(ProviderId.Tig3r).Version,
             Path.Combine(output, "display-only"),
             Path.Combine(output, "display-only", "OFXRBridgeTray.exe"),
             "fixture");
         state.Installations.Add(tigFixture); PopulateVersions(); SaveControls(null);
-        state.ActiveProvider = ProviderId.Tig3rMast3r;
+        state.ActiveProvider = ProviderId.Tig3r;
         // The JSON round trip gives AppliedSetup its own copy of the preset. Later edits to
         // loadedGame therefore cannot silently change what counts as applied.
         state.AppliedSetup = Json.Read<GamePreset>(Json.Write(loadedGame));
         UpdateCurrentSetup();
-        Check(providerStatus[ProviderId.Tig3rMast3r].Text.Contains("APPLIED") && apply.Text == "Already applied",
+        Check(providerStatus[ProviderId.Tig3r].Text.Contains("APPLIED") && apply.Text == "Already applied",
             "The new provider has distinct Applied status and no redundant Apply action");
         // Restores no installation, provider Off and no applied setup so the following checks do
         // not see the fixture.
@@ -204,12 +204,12 @@ public sealed partial class MainForm : Form
         foreach (bool light in new[] { false, true })
         {
             using HelpForm help = new(light);
-            // The help window is shown with this form as owner and refreshed before DrawToBitmap,
+            // The help window is shown with this form as owner and refreshed before it is drawn,
             // so the capture includes its painted content.
             help.Show(this);
             help.Refresh();
             using Bitmap bitmap = new(help.Width, help.Height);
-            help.DrawToBitmap(bitmap, new(Point.Empty, help.Size));
+            help.DrawScreenToBitmap(bitmap, new(Point.Empty, help.Size));
             bitmap.Save(Path.Combine(output, light ? "help-light.png" : "help-dark.png"));
             help.Close();
         }

@@ -80,10 +80,10 @@ public sealed partial class MainForm : Form
         provider.AccessibleName = "Startup provider";
         // None comes first, and the item order matches ids, so SelectedIndex maps straight back to
         // a ProviderId.
-        var ids = new[] { ProviderId.None }.Concat(ProviderInfo.DisplayOrder.Where(id => id != ProviderId.None)).ToArray();
+        var ids = new[] { ProviderId.Off }.Concat(ProviderInfo.DisplayOrder.Where(id => id != ProviderId.Off)).ToArray();
         provider.Items.AddRange(ids.Select(ProviderInfo.NameOf).Cast<object>().ToArray());
         // Without a saved startup game, the loaded game's provider is preselected.
-        provider.SelectedIndex = Array.IndexOf(ids, state.Startup.GameId == null ? loadedGame?.Provider ?? ProviderId.None : state.Startup.Provider);
+        provider.SelectedIndex = Array.IndexOf(ids, state.Startup.GameId == null ? loadedGame?.Provider ?? ProviderId.Off : state.Startup.Provider);
         Add(provider);
         Add(TextLabel("Uses this game's saved version and settings for the chosen mod.", 9, false));
         ThemeCheckBox auto = new()
@@ -145,11 +145,11 @@ public sealed partial class MainForm : Form
         try
         {
             Storage fixture = new(Path.Combine(output, "command-fixture"));
-            GamePreset preset = new() { Name = "Fixture", Executable = @"C:\fixture.exe", Provider = ProviderId.None };
+            GamePreset preset = new() { Name = "Fixture", Executable = @"C:\fixture.exe", Provider = ProviderId.Off };
             AppState appState = new()
             {
                 Games = [preset],
-                Startup = new() { GameId = preset.Id, Provider = ProviderId.None, ApplyOnLaunch = true, StartMinimized = true }
+                Startup = new() { GameId = preset.Id, Provider = ProviderId.Off, ApplyOnLaunch = true, StartMinimized = true }
             };
             int calls = 0;
             foreach (string flag in new[] { "--tray", "--minimized", "--start-minimized" })
@@ -196,7 +196,7 @@ public sealed partial class MainForm : Form
             Check(recovery.Visible && recovery.status.Text.Contains("Rescan setup"),
                 "Actionable error remains visible after acknowledgement");
             using var errorVisible = new Bitmap(recovery.Width, recovery.Height);
-            recovery.DrawToBitmap(errorVisible, new Rectangle(Point.Empty, recovery.Size));
+            recovery.DrawScreenToBitmap(errorVisible, new Rectangle(Point.Empty, recovery.Size));
             errorVisible.Save(Path.Combine(output, "startup-error-visible.png"));
             recovery.Close();
             // A form shown modeless is disposed when closed, so disposal proves it closed rather
@@ -296,7 +296,7 @@ public sealed partial class MainForm : Form
         CenteredMessageBox.Restore(this);
     }
 
-    void LockInputs(Control parent)
+    void LockInputs(Control parent, List<Control> disabled)
     {
         foreach (Control control in parent.Controls)
         {
@@ -314,7 +314,7 @@ public sealed partial class MainForm : Form
             }
             else
             {
-                LockInputs(control);
+                LockInputs(control, disabled);
             }
         }
     }

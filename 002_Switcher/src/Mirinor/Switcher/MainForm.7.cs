@@ -73,7 +73,7 @@ public sealed partial class MainForm
         if (preview) throw new InvalidOperationException("UI preview: provider launch is disabled.");
         GamePreset? game = loadedGame;
         // With no loaded game, or any other provider, this does nothing.
-        if (game?.Provider is not (ProviderId.WiVRn or ProviderId.VectorXR))
+        if (game?.Provider is not (ProviderId.Tig3r or ProviderId.VectorXR))
             return Task.CompletedTask;
 
         SaveControls(null);
@@ -83,141 +83,164 @@ public sealed partial class MainForm
         return Task.CompletedTask;
     }
 
-    private void ConfigureFormEvents(string? startupFailure)
+    private void MainFormClosing(object? sender, FormClosingEventArgs e)
     {
-        KeyPreview = true;
-        FormClosing += (_, e) =>
-        {
-            // SaveBeforeExit also runs after a failed startup so pending state
-            // updates are not lost.
-            SaveBeforeExit();
-            // After a failed startup the close is never intercepted, so the window really closes.
-            if (startupFailure != null) return;
-            // Windows shutdown is never cancelled; otherwise closing only hides to the tray.
-            if (AllowClose || e.CloseReason == CloseReason.WindowsShutDown) return;
-            e.Cancel = true;
-            Hide();
-            if (!preview)
-                tray.ShowBalloonTip(2500, Text,
-                    "Still available in the notification area. Use Exit for cleanup after games close.",
-                    ToolTipIcon.Info);
-        };
-        // Persist the window placement when minimized and keep MIRINOR available
-        // from the notification area.
-        Resize += (_, _) =>
-        {
-            if (WindowState == FormWindowState.Minimized && !preview)
-            {
-                SaveWindowPlacement();
-                Hide();
-            }
-        };
-        FormClosed += (_, _) => { exitTimer.Stop(); exitTimer.Dispose(); tray.Dispose(); };
-        if (menuHelp != null) menuHelp.Click += (_, _) => OpenHelp();
-        if (menuHelpLink != null) menuHelpLink.Click += (_, _) => OpenHelp();
-        if (menuAbout != null) menuAbout.Click += (_, _) => OpenAbout();
-        if (menuAboutLink != null) menuAboutLink.Click += (_, _) => OpenAbout();
-        if (menuStartup != null) menuStartup.Click += (_, _) => ChooseStartup();
-        if (menuStartupLink != null) menuStartupLink.Click += (_, _) => ChooseStartup();
-        KeyDown += (_, e) =>
-        {
-            if (e.KeyCode == Keys.F1) { e.SuppressKeyPress = true; OpenHelp(); }
-        };
-        tray.DoubleClick += (_, _) => Restore();
-        open.Click += (_, _) => Restore();
-        exit.Click += async (_, _) =>
-        {
-            exitRequested = true;
-            // Outside preview, exit is always deferred to the timer, which calls RequestExit once
-            // no operation is busy.
-            if (busy || !preview)
-            {
-                Restore();
-                SetStatus("Cleanup will run when setup is safe.");
-                exitTimer.Start();
-            }
-            else await RequestExit();
-        };
-        exitTimer.Tick += async (_, _) =>
-        {
-            if (!busy && exitRequested) await RequestExit();
-        };
-        game.SelectedIndexChanged += (_, _) =>
-        {
-            // The loading flag keeps programmatic population of controls from saving or reloading.
-            if (loading) return;
-            SaveControls(null);
-            LoadGame();
-        };
-        game.DropDown += (_, _) => SizeGameDropDown();
-        method.SelectedIndexChanged += (_, _) =>
-        {
-            if (!loading) ChangeGenerationMethod();
-        };
-        disablePrimary.CheckedChanged += (_, _) => { if (!loading) UpdateCapabilityControls(); };
-        disableSecondary.CheckedChanged += (_, _) => { if (!loading) UpdateCapabilityControls(); };
-        enableOculus.CheckedChanged += (_, _) => { if (!loading) UpdateCapabilityControls(); };
-        foreach (ComboBox combo in versions.Values)
-            combo.SelectedIndexChanged += (_, _) => { if (!loading) UpdateVersionControls(); };
-        // Save VR-layer choices as soon as they change.
-        reprojection.CheckedChanged += (_, _) =>
-        {
-            if (!loading) { SaveControls(null); UpdateSelection(); }
-        };
-        keepVector.CheckedChanged += (_, _) =>
-        {
-            if (loading) return;
-            // Asked once per game; after acceptance the flag stops later prompts.
-            if (keepVector.Checked && loadedGame is { ExperimentalAcknowledged: false })
-            {
-                if (CenteredMessageBox.Show(this,
-                    "This keeps VectorXR enhancements such as Pivot alongside the selected " +
-                    "provider. Frame generation will run through one provider only.\n\n" +
-                    "This combination has not been headset-tested by MIRINOR. Close all games " +
-                    "before applying it. Continue with experimental coexistence?",
-                    "VectorXR coexistence", MessageBoxButtons.YesNo, MessageBoxIcon.Information,
-                    MessageBoxDefaultButton.Button1) != DialogResult.Yes)
-                {
-                    // This raises CheckedChanged again with Checked false, and that pass saves the
-                    // unchecked state.
-                    keepVector.Checked = false;
-                    return;
-                }
-                loadedGame.ExperimentalAcknowledged = true;
-            }
-            SaveControls(null);
-        };
-        runtime.SelectedIndexChanged += (_, _) =>
-        {
-            if (!loading) { SaveControls(null); UpdateSelection(); }
-        };
-        apply.Click += async (_, _) => await Run(ApplySelected);
-        remove.Click += async (_, _) => await Run(RemoveSelected);
-        menuRescan.Click += async (_, _) => await Run(RefreshObservedStateAsync, confirmCancel: true);
-        menuDiagnostics.Click += async (_, _) => await Run(ExportDiagnosticsAsync);
-        menuOpenData.Click += (_, _) => OpenDataFolder();
-        // After a failed startup, show the saved state without starting the
-        // normal status polling and loading.
-        if (startupFailure != null)
-        {
-            PopulateControlsFromState(null);
-            return;
-        }
+        // SaveBeforeExit also runs after a failed startup so pending state
+        // updates are not lost.
+        SaveBeforeExit();
+        // After a failed startup the close is never intercepted, so the window really closes.
+        if (startupFailure != null) return;
+        // Windows shutdown is never cancelled; otherwise closing only hides to the tray.
+        if (AllowClose || e.CloseReason == CloseReason.WindowsShutDown) return;
+        e.Cancel = true;
+        Hide();
+        if (!preview)
+            tray.ShowBalloonTip(2500, Text,
+                "Still available in the notification area. Use Exit for cleanup after games close.",
+                ToolTipIcon.Info);
+    }
 
-        statusTimer.Tick += (_, _) => PollStatus();
-        Activated += (_, _) =>
+    // Persist the window placement when minimized and keep MIRINOR available
+    // from the notification area.
+    private void MainFormResized(object? sender, EventArgs e)
+    {
+        if (WindowState == FormWindowState.Minimized && !preview)
         {
-            RefreshPollingMode();
-            // Refreshes only once the session is ready and no operation is running.
-            if (sessionReady && Visible && !busy) RefreshOnReturn();
-        };
-        VisibleChanged += (_, _) =>
+            SaveWindowPlacement();
+            Hide();
+        }
+    }
+
+    private void MainFormClosed(object? sender, FormClosedEventArgs e) { exitTimer.Stop(); exitTimer.Dispose(); tray.Dispose(); }
+
+    private void TrayDoubleClicked(object? sender, EventArgs e) => Restore();
+
+    private void OpenFromTray(object? sender, EventArgs e) => Restore();
+
+    private async void ExitFromTray(object? sender, EventArgs e)
+    {
+        exitRequested = true;
+        // Outside preview, exit is always deferred to the timer, which calls RequestExit once
+        // no operation is busy.
+        if (busy || !preview)
         {
-            if (sessionReady && Visible && !busy) RefreshOnReturn();
-        };
-        FormClosed += (_, _) => statusTimer.Dispose();
-        // Finish loading after the form is first shown.
-        Shown += async (_, e) => await InitializeLoadedFormAsync(PublishFormReady);
+            Restore();
+            SetStatus("Cleanup will run when setup is safe.");
+            exitTimer.Start();
+        }
+        else await RequestExit();
+    }
+
+    private async void ExitTimerTick(object? sender, EventArgs e)
+    {
+        if (!busy && exitRequested) await RequestExit();
+    }
+
+    private void GameChanged(object? sender, EventArgs e)
+    {
+        // The loading flag keeps programmatic population of controls from saving or reloading.
+        if (loading) return;
+        SaveControls(null);
+        LoadGame();
+    }
+
+    private void GamesDropDown(object? sender, EventArgs e) => SizeGameDropDown();
+
+    private void MethodChanged(object? sender, EventArgs e)
+    {
+        if (!loading) ChangeGenerationMethod();
+    }
+
+    private void ProviderChoiceChanged(RadioButton choice, bool startHidden)
+    {
+        // Unchecking the previous card raises this too; only the newly checked card counts.
+        if (!loading && choice.Checked) ChangeProvider();
+    }
+
+    private void MultiplierChanged(object? sender, EventArgs e) { if (!loading) UpdateCapabilityControls(); }
+
+    private void HybridChanged(object? sender, EventArgs e) { if (!loading) UpdateCapabilityControls(); }
+
+    private void OverlayPositionChanged(object? sender, EventArgs e) { if (!loading) UpdateCapabilityControls(); }
+
+    private void VersionChanged(object? sender, EventArgs e) { if (!loading) UpdateVersionControls(); }
+
+    // Save the chosen settings as soon as they change.
+    private void SettingSelected(object? sender, EventArgs e)
+    {
+        if (!loading) { SaveControls(null); UpdateSelection(); }
+    }
+
+    private void SettingToggled(object? sender, EventArgs e) => SettingSelected(sender, e);
+
+    private void KeepVectorChanged(object? sender, EventArgs e)
+    {
+        if (loading) return;
+        // Asked once per game; after acceptance the flag stops later prompts.
+        if (keepVector.Checked && loadedGame is { ExperimentalAcknowledged: false })
+        {
+            if (CenteredMessageBox.Show(this,
+                "This keeps VectorXR enhancements such as Pivot alongside the selected " +
+                "provider. Frame generation will run through one provider only.\n\n" +
+                "This combination has not been headset-tested by MIRINOR. Close all games " +
+                "before applying it. Continue with experimental coexistence?",
+                "VectorXR coexistence", MessageBoxButtons.YesNo, MessageBoxIcon.Information,
+                MessageBoxDefaultButton.Button1) != DialogResult.Yes)
+            {
+                // This raises CheckedChanged again with Checked false, and that pass saves the
+                // unchecked state.
+                keepVector.Checked = false;
+                return;
+            }
+            loadedGame.ExperimentalAcknowledged = true;
+        }
+        SaveControls(null);
+    }
+
+    private async void ApplyClicked(object? sender, EventArgs e) => await Run(ApplySelected);
+
+    private async void RemoveClicked(object? sender, EventArgs e) => await Run(RemoveSelected);
+
+    private async void AdvancedClicked(object? sender, EventArgs e) => await Run(OpenAdvancedSelectedAsync);
+
+    private void StatusTimerTick(object? sender, EventArgs e) => PollStatus();
+
+    private void MainFormActivated(object? sender, EventArgs e)
+    {
+        RefreshPollingMode();
+        // Refreshes only once the session is ready and no operation is running.
+        if (sessionReady && Visible && !busy) RefreshOnReturn();
+    }
+
+    private void MainFormVisibleChanged(object? sender, EventArgs e)
+    {
+        // Hiding stops routine polling at once; showing refreshes the setup.
+        RefreshPollingMode();
+        if (sessionReady && Visible && !busy) RefreshOnReturn();
+    }
+
+    private void MainFormReleased(object? sender, FormClosedEventArgs e) => statusTimer.Dispose();
+
+    // Finish loading after the form is first shown.
+    private async void MainFormShown(bool startHidden)
+    {
+        if (startHidden) Hide();
+        sessionReady = true;
+        // After a failed startup, show the saved state and the problem without starting the
+        // normal status polling and loading.
+        if (startupFailure != null) { ShowStartupProblem(startupFailure); return; }
+        if (!preview)
+        {
+            await Run(RefreshState);
+            if (state.Startup.ApplyOnLaunch && !startupHandled)
+            {
+                startupHandled = true;
+                await Run(ApplyStartupPreset, error => ShowStartupProblem(error.Message));
+            }
+        }
+        else UpdateCurrentSetup();
+        RefreshPollingMode();
+        if (!preview) await CheckVisibleStartupUpdates();
     }
 
     /// <summary>

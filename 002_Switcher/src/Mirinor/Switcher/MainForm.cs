@@ -16,7 +16,7 @@ public sealed partial class MainForm:Form{
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public bool AllowClose{get;set;}
     private bool sessionReady,returnedRefresh,startupUpdatesChecked ,monitoringPreview;
-    private BackgroundCheckMode checkMode=BackgroundCheckMode.Off;
+    private BackgroundCheckMode checkMode=BackgroundCheckMode.Stopped;
     private int periodicChecks,returnChecks;
     private CancellationTokenSource? visibleUpdateCheck;
     private DateTimeOffset lastUpdateCheck=DateTimeOffset.MinValue;
@@ -133,9 +133,9 @@ public sealed partial class MainForm:Form{
         if(!Visible)visibleUpdateCheck?.Cancel();
         // Preview stays Off unless the preview test enables monitoring. A non-null removalForTest
         // replaces the real pending-removal state.
-        checkMode=preview&&!monitoringPreview?BackgroundCheckMode.Off
+        checkMode=preview&&!monitoringPreview?BackgroundCheckMode.Stopped
             :BackgroundMonitoring.Mode(Visible&&WindowState!=FormWindowState.Minimized,busy,removalForTest??(!preview&&providers.VectorRemovalPending));
-        statusTimer.Enabled=checkMode!=BackgroundCheckMode.Off;
+        statusTimer.Enabled=checkMode!=BackgroundCheckMode.Stopped;
     }
     private void PollStatus(){
         if(busy||IsDisposed)return;
@@ -143,7 +143,7 @@ public sealed partial class MainForm:Form{
         periodicChecks++;
         if(preview)return;
         if(checkMode==BackgroundCheckMode.VisibleStatus&&Visible)UpdateCurrentSetup();
-        else if(checkMode==BackgroundCheckMode.HiddenRemoval)try{providers.TryCompleteVectorRemoval(state,SetStatus);}catch(Exception ex)
+        else if(checkMode==BackgroundCheckMode.PendingRemoval)try{providers.TryCompleteVectorRemoval(state,SetStatus);}catch(Exception ex)
         {
             storage.Log("Removal check: "+ex.Message);
         }
@@ -206,7 +206,7 @@ public sealed partial class MainForm:Form{
             // Passing true simulates an unfinished removal while hidden; false below simulates its
             // completion.
             await Run(async()=>StartPreviewRemoval());Hide();RefreshPollingMode(true);
-            Check(statusTimer.Enabled&&checkMode==BackgroundCheckMode.HiddenRemoval,"Only unfinished removal keeps its dedicated hidden check");
+            Check(statusTimer.Enabled&&checkMode==BackgroundCheckMode.PendingRemoval,"Only unfinished removal keeps its dedicated hidden check");
             RefreshPollingMode(false);Check(!statusTimer.Enabled,"Completing removal returns the hidden app to idle");
             Restore();
             foreach(var light in new[]{false,true}){
@@ -215,24 +215,13 @@ public sealed partial class MainForm:Form{
                 var controls=dialog.Controls[0].Controls.Cast<Control>().ToArray();
                 Check(controls.OfType<CheckBox>().Count()==2,"Independent apply and minimize startup options, light="+light);
                 Check(controls.All(c=>c.Bottom<=dialog.ClientSize.Height),"Startup content fits the dialog, light="+light);
-                using var image=new Bitmap(dialog.Width,dialog.Height);dialog.DrawToBitmap(image,new Rectangle(Point.Empty,dialog.Size));
+                using var image=new Bitmap(dialog.Width,dialog.Height);dialog.DrawScreenToBitmap(image,new Rectangle(Point.Empty,dialog.Size));
                 image.Save(Path.Combine(output,light?"startup-light.png":"startup-dark.png"));dialog.Close();
             }
             File.WriteAllText(Path.Combine(output,"idle.json"),Json.Write(new{passed=true,checks}));}
         catch(Exception ex){File.WriteAllText(Path.Combine(output,"idle.json"),Json.Write(new{passed=false,checks,error=ex.ToString()}));}
         finally{AllowClose=true;Close();}
     }
-    /// <summary>
-    /// busy stops polling and return refreshes while files are removed. The file work runs off the
-    /// UI thread, and the code after the await continues on the UI thread.
-    /// </summary>
-    private async Task CleanStoredFiles(){busy=true;try{
-        await Task.Run(()=>{providers.CleanDownloads();storage.CleanOldBackups(state.BackupRetention);
-        // Only files directly in the storage root are removed, and only when they end in ".old"
-        // with exact case.
-        foreach(var file in Directory.EnumerateFiles(storage.Root))if(file.EndsWith(".old",StringComparison.Ordinal))File.Delete(file);});
-        storage.Log("Cleaned retained downloads and backups.");refresh(null,EventArgs.Empty);status.Text="Cleaned stored MIRINOR files.";}
-        catch(Exception ex){SetFailure(ex);}finally{busy=false;}}
     /// <summary>
     /// Owner-drawn so item text can be mapped for display while the items keep their raw values.
     /// </summary>
@@ -245,10 +234,10 @@ public sealed partial class MainForm:Form{
             // Two passes map raw values to labels; text that matches no case is drawn unchanged.
             text=text switch{
                 "upper_left"=>"Upper left","upper_right"=>"Upper right","lower_left"=>"Lower left","lower_right"=>"Lower right",
-                "rowan_controller"=>"Controller","rowan_bottom"=>"Bottom","off"=>"Off","ofxr_reference"=>"NVIDIA OFXR 0.2.1",
-                "ofxr_morgan"=>"NVIDIA OFXR 0.2.13","ofxr_new"=>"NVIDIA OFXR 0.3.0","fsr3"=>"FSR 3.1",_=>text};
+                "elliott_controller"=>"Controller","elliott_bottom"=>"Bottom","off"=>"Off","ofxr_reference"=>"NVIDIA OFXR 0.2.1",
+                "ofxr_djules"=>"NVIDIA OFXR 0.2.13","ofxr_new"=>"NVIDIA OFXR 0.3.0","fsr3"=>"FSR 3.1",_=>text};
             text=text switch{"nvidia"=>"NVIDIA optical flow","fidelityfx"=>"FidelityFX optical flow","vectors"=>"DLSS motion vectors","dlss"=>"Native DLSS FG",
-                "hybrid"=>combo.Tag is ProviderId&&(ProviderId)combo.Tag==ProviderId.OfxrNew?"Hybrid (needs DLSS)":"DLSS + FidelityFX",
+                "hybrid"=>combo.Tag is ProviderId&&(ProviderId)combo.Tag==ProviderId.Tig3r?"Hybrid (needs DLSS)":"DLSS + FidelityFX",
                 "extrapolate"=>"Extrapolate",
                 "interpolate"=>"Interpolate",
                 "dynamic"=>"Dynamic",

@@ -44,7 +44,7 @@ public sealed class NotesForm : Form
         setupSource = applied ? "Applied setup snapshot" : "Selected preset — not verified as applied";
         // Falls back to the provider defaults when the game has no stored settings for its
         // provider. The VectorXR note is never shown for FrameForgeX.
-        var setup = Label($"{game.Name}  •  {ProviderInfo.NameOf(game.Provider)}" + (game.Provider == ProviderId.Off ? "" : "  •  " + version) + "\n" + (game.Provider == ProviderId.Off ? "Frame generation off" : SettingsSummary(game.Provider, game.Settings.GetValueOrDefault(game.Provider) ?? EngineSettings.Defaults(game.Provider))) + (game.KeepVectorFeatures && game.Provider != ProviderId.FrameForgeX ? " • VectorXR enhancements retained" : ""), 10F, true);
+        var setup = Label($"{game.Name}  •  {ProviderInfo.NameOf(game.Provider)}" + (game.Provider == ProviderId.Off ? "" : "  •  " + version) + "\n" + (game.Provider == ProviderId.Off ? "Frame generation off" : SettingsSummary(game.Provider, game.Settings.GetValueOrDefault(game.Provider) ?? EngineSettings.Defaults(game.Provider))) + (game.KeepVectorFeatures && game.Provider != ProviderId.VectorXR ? " • VectorXR enhancements retained" : ""), 10F, true);
         Add(setup, 62);
         Add(Label(applied ? "Uses the last verified applied settings, even if you have since edited your selection." : "Unapplied selection: confirm you actually tested these settings before saving.", 10F), 32);
         var measurements = new FlowLayoutPanel { WrapContents = false };
@@ -145,7 +145,7 @@ public sealed class NotesForm : Form
         if (history.SelectedIndex < 0) return;
         // Indexes line up because the list items are added in the same order as entries.
         var note = entries[history.SelectedIndex];
-        detail.Text = note.SetupSource + "\r\n" + (note.Provider == ProviderId.Off ? "Frame generation off" : SettingsSummary(note.Provider, note.Settings)) + (note.KeepVectorFeatures && note.Provider != ProviderId.FrameForgeX ? " • VectorXR enhancements retained" : "") + "\r\nRuntime: " + note.Runtime + "\r\n\r\n" + note.Notes;
+        detail.Text = note.SetupSource + "\r\n" + (note.Provider == ProviderId.Off ? "Frame generation off" : SettingsSummary(note.Provider, note.Settings)) + (note.KeepVectorFeatures && note.Provider != ProviderId.VectorXR ? " • VectorXR enhancements retained" : "") + "\r\nRuntime: " + note.Runtime + "\r\n\r\n" + note.Notes;
     }
 
     private readonly Storage storage; private readonly GamePreset game; private readonly bool applied; private readonly bool light; private readonly string version, runtime;
@@ -168,14 +168,14 @@ public sealed class NotesForm : Form
         var method = s.Method switch { "nvidia" => "NVIDIA optical flow", "fidelityfx" => "FidelityFX optical flow", "vectors" => "DLSS motion vectors", "dlss" => "Native DLSS FG", "hybrid" => "DLSS + FidelityFX", "extrapolate" => "Extrapolate", "interpolate" => "Interpolate", _ => s.Method };
         var summary = $"{method} • {s.Multiplier}";
         // Quality only appears for FrameForgeX or the NVIDIA optical-flow method.
-        if (provider == ProviderId.FrameForgeX || s.Method == "nvidia") summary += $" • {s.Quality}";
+        if (provider == ProviderId.VectorXR || s.Method == "nvidia") summary += $" • {s.Quality}";
         summary += $" • overlay {(s.Overlay ? "on" : "off")}";
-        if (provider is ProviderId.VectorXR or ProviderId.NukemProfiles)
+        if (provider is ProviderId.Djules or ProviderId.Elliott)
         {
             // Flow resolution is left out when the method is native DLSS FG.
             if (s.Method != "dlss") summary += $" • flow {s.FlowResolution}%";
             summary += $" • prefer FPS {(s.PreferFps ? "on" : "off")} • reduced VRAM {(s.LowerVram ? "on" : "off")}";
-            if (provider == ProviderId.VectorXR)
+            if (provider == ProviderId.Djules)
             {
                 // Depth search reads "off" whenever Hybrid is off, whatever its own flag holds.
                 summary += $" • Hybrid {(s.Hybrid ? "on" : "off")} • depth search {(s.Hybrid && s.HybridDepthSearch ? "on" : "off")}";

@@ -84,7 +84,7 @@ internal static class Program
             using var main = new MainForm(storage2, state, host, catalog, uiPreview, options.Minimized);
             if (uiIdlePreview) main.Shown += async (_, _) => await main.VerifyBackgroundPreview(Path.GetFullPath(args[1]));
             // Passes the suffix after the last hyphen, for example "--ui-exit-busy" gives "busy".
-            if (uiExitPreview) main.Shown += async (_, _) => await main.VerifyExitPreview(Path.GetFullPath(args[1]), args[0][(args[0].LastIndexOf('-') + 1)..]);
+            if (uiExitPreview) main.Shown += async (_, _) => await main.RunExitUiScenario(args[0][(args[0].LastIndexOf('-') + 1)..], Path.GetFullPath(args[1]));
             if (uiFailurePreview) main.Shown += async (_, _) => await main.VerifyStartupFailurePreview(Path.GetFullPath(args[1]));
             if (uiPreview && args[0] == "--ui-smoke") main.Shown += async (_, _) =>
             {
@@ -106,7 +106,7 @@ internal static class Program
                         notes.Show(main);
                         notes.Refresh();
                         using var image = new Bitmap(notes.Width, notes.Height);
-                        notes.DrawToBitmap(image, new(Point.Empty, notes.Size));
+                        notes.DrawScreenToBitmap(image, new(Point.Empty, notes.Size));
                         image.Save(Path.Combine(args[1], light ? "notes-light.png" : "notes-dark.png"));
                         notes.Close();
                     }
