@@ -56,7 +56,6 @@ public sealed partial class MainForm : Form
         };
         TableLayoutPanel content = new()
         {
-            Dock = DockStyle.Top,
             AutoSize = true,
             MinimumSize = new Size(680, 0),
             Padding = new Padding(20),

@@ -114,6 +114,9 @@ internal static class Program
                 }
                 finally { main.AllowClose = true; main.Close(); }
             };
+            // Under Mono the message loop can outlive the main window after nested dialog loops, so
+            // the app ends with its main window.
+            main.FormClosed += (_, _) => Application.Exit();
             Application.Run(main);
             return 0;
         }

@@ -74,7 +74,8 @@ internal sealed class ThemeButton : Button
 /// <summary>A label that wraps its text to its width and grows in height to show all of it.</summary>
 internal class WrappingLabel : Label
 {
-    public WrappingLabel() { AutoSize = false; UseMnemonic = false; }
+    /// <summary>Anchored to both sides, so a table cell gives it the column's width.</summary>
+    public WrappingLabel() { AutoSize = false; UseMnemonic = false; Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; }
 
     public override Size GetPreferredSize(Size proposedSize)
     {
