@@ -44,6 +44,16 @@ public class StorageTests
         Assert.False(File.Exists(download));
     }
 
+    [Fact]
+    public void ModFolderMustBeAnAbsoluteFolderBelowTheRoot()
+    {
+        Assert.Equal("/tmp/mods here", ProviderPaths.ValidateRoot("/tmp/mods here/"));
+        Assert.Equal("Choose a folder on a local drive, not a drive root or network share.",
+            Assert.Throws<InvalidDataException>(() => ProviderPaths.ValidateRoot("/")).Message);
+        Assert.Equal("Choose an absolute local folder, such as D:\\OpenXR Mods.",
+            Assert.Throws<InvalidDataException>(() => ProviderPaths.ValidateRoot("mods")).Message);
+    }
+
     private static byte[] Zip(Action<ZipArchive> fill)
     {
         using var memory = new MemoryStream();
