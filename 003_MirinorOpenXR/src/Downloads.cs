@@ -62,6 +62,8 @@ public static class Downloads
       int read;long copied=0;
       while((read=source.Read(buffer))!=0){copied+=read;if(copied>entry.Length)throw new InvalidDataException("Invalid ZIP entry length.");target.Write(buffer,0,read);}
       if(copied!=entry.Length)throw new InvalidDataException("Truncated ZIP entry.");
+      // On Unix the entry's recorded permissions (a tray's execute bit) are kept; Windows ignores them.
+      if(Path.DirectorySeparatorChar=='/'&&((entry.ExternalAttributes>>16)&0x1FF) is var mode and not 0)File.SetUnixFileMode(path,(UnixFileMode)mode);
     }
   }
 }

@@ -701,6 +701,8 @@ public sealed class ProviderManager(Storage storage, Catalog catalog, ISwitchHos
             if (!File.Exists(destination))
                 SafeFiles.AtomicWrite(destination, File.ReadAllBytes(SafeFiles.Child(Path.Combine(backup, "files"), file.Key)));
         }
+        // AtomicWrite keeps no Unix permissions, so on Unix the restored tray is made executable (0755) again.
+        if (Path.DirectorySeparatorChar == '/') File.SetUnixFileMode(journal.Installation.Executable, (UnixFileMode)0x1ED);
         catalog.Verify(journal.Installation);
         state.Installations.RemoveAll(i => i.Executable.Equals(journal.Installation.Executable, StringComparison.OrdinalIgnoreCase));
         state.Installations.Add(journal.Installation);

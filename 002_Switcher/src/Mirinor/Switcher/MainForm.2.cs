@@ -75,7 +75,7 @@ public sealed partial class MainForm : Form
         loadedGame = games.SelectedItem as GamePreset;
         state.SelectedGameId = loadedGame?.Id;
         loading = true;
-        // With no game loaded, the "None" radio is checked.
+        // With no game loaded, the "Off" card is checked.
         foreach (var pair in choices) pair.Value.Checked = pair.Key == (loadedGame?.Provider ?? ProviderId.Off);
         keepVector.Checked = loadedGame?.KeepVectorFeatures == true;
         PopulateVersions();

@@ -77,7 +77,7 @@ public sealed partial class MainForm : Form
         ComboBox provider = Combo();
         provider.Width = 250;
         provider.AccessibleName = "Startup provider";
-        // None comes first, and the item order matches ids, so SelectedIndex maps straight back to
+        // Off comes first, and the item order matches ids, so SelectedIndex maps straight back to
         // a ProviderId.
         var ids = new[] { ProviderId.Off }.Concat(ProviderInfo.DisplayOrder.Where(id => id != ProviderId.Off)).ToArray();
         provider.Items.AddRange(ids.Select(ProviderInfo.NameOf).Cast<object>().ToArray());

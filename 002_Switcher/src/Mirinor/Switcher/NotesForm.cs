@@ -43,7 +43,7 @@ public sealed class NotesForm : Form
         // does not relabel notes saved here.
         setupSource = applied ? "Applied setup snapshot" : "Selected preset — not verified as applied";
         // Falls back to the provider defaults when the game has no stored settings for its
-        // provider. The VectorXR note is never shown for FrameForgeX.
+        // provider. The VectorXR note is never shown for VectorXR itself.
         var setup = Label($"{game.Name}  •  {ProviderInfo.NameOf(game.Provider)}" + (game.Provider == ProviderId.Off ? "" : "  •  " + version) + "\n" + (game.Provider == ProviderId.Off ? "Frame generation off" : SettingsSummary(game.Provider, game.Settings.GetValueOrDefault(game.Provider) ?? EngineSettings.Defaults(game.Provider))) + (game.KeepVectorFeatures && game.Provider != ProviderId.VectorXR ? " • VectorXR enhancements retained" : ""), 10F, true);
         Add(setup, 62);
         Add(Label(applied ? "Uses the last verified applied settings, even if you have since edited your selection." : "Unapplied selection: confirm you actually tested these settings before saving.", 10F), 32);
@@ -167,7 +167,7 @@ public sealed class NotesForm : Form
         // An unknown method shows its raw value.
         var method = s.Method switch { "nvidia" => "NVIDIA optical flow", "fidelityfx" => "FidelityFX optical flow", "vectors" => "DLSS motion vectors", "dlss" => "Native DLSS FG", "hybrid" => "DLSS + FidelityFX", "extrapolate" => "Extrapolate", "interpolate" => "Interpolate", _ => s.Method };
         var summary = $"{method} • {s.Multiplier}";
-        // Quality only appears for FrameForgeX or the NVIDIA optical-flow method.
+        // Quality only appears for VectorXR or the NVIDIA optical-flow method.
         if (provider == ProviderId.VectorXR || s.Method == "nvidia") summary += $" • {s.Quality}";
         summary += $" • overlay {(s.Overlay ? "on" : "off")}";
         if (provider is ProviderId.Djules or ProviderId.Elliott)
