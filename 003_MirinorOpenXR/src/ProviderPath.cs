@@ -46,6 +46,9 @@ public static class ProviderPaths
                 return SafeFiles.Child(Root(storage, state), "VectorXR");
             string programFiles = Environment.GetFolderPath(
                 Environment.SpecialFolder.ProgramFiles);
+            // Mono has no Program Files folder; per-user programs go under local app data.
+            if (programFiles.Length == 0) programFiles = Path.Combine(Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData), "Programs");
             return Path.Combine(programFiles, "VectorXR");
         }
         return SafeFiles.Child(

@@ -23,8 +23,8 @@ public static class OpenXrRegistry
         foreach (var key in new[] { OpenXr, Vulkan })
         {
             // HKCU software keys are shared between the 32- and 64-bit views, so reading both
-            // would list every user value twice.
-            if (hive is RegistryHive.CurrentUser && view is RegistryView.Registry32)
+            // would list every user value twice. Off Windows (Mono) HKLM has one view too.
+            if (view is RegistryView.Registry32 && (hive is RegistryHive.CurrentUser || Path.DirectorySeparatorChar == '/'))
                 continue;
 
             using var baseKey = RegistryKey.OpenBaseKey(hive, view);

@@ -165,7 +165,7 @@ public sealed partial class MainForm
         currentName.Text = !appliedVerified ? (state.LastAppliedFingerprint is null ? "No verified setup" : "Setup changed")
             : state.ActiveProvider == ProviderId.Off ? "Off" : (ProviderInfo.NameOf(state.ActiveProvider) + " " + version).Trim();
         currentDetail.Text = problem ?? (appliedVerified
-            ? (applied?.Name ?? "All games") + (applied?.KeepVectorFeatures == true ? " • VectorXR features kept" : "") + " • Ready for next launch"
+            ? (applied?.Name ?? "All games") + (applied is { KeepVectorFeatures: true, Provider: not ProviderId.VectorXR } ? " • VectorXR features kept" : "") + " • Ready for next launch"
             : state.LastAppliedFingerprint is null ? "Choose a game and a mod, then Apply."
             : coordinator.RecoveryPending ? "Recovery required. Use Recover operation."
             : "Settings or registrations changed outside MIRINOR. Rescan setup and review before applying.");
