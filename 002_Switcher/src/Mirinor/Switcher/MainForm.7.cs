@@ -108,6 +108,11 @@ public sealed partial class MainForm
         {
             SaveWindowPlacement();
             Hide();
+            // Mono keeps a hidden window minimized, so showing it again would only minimize and
+            // hide it once more; Restore sets the remembered state when it shows the window.
+            windowPlacementReady = false;
+            WindowState = FormWindowState.Normal;
+            windowPlacementReady = true;
         }
     }
 
