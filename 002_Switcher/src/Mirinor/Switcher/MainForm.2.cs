@@ -22,6 +22,9 @@ public sealed partial class MainForm : Form
         button.FontChanged += (_, _) => update();
         button.TextChanged += (_, _) => update();
         button.ParentChanged += (_, _) => update();
+        // Mono recreates child windows (for example when the form's taskbar entry changes) and may
+        // leave the combo over the button; restacking it puts the button back on top.
+        button.HandleCreated += (_, _) => button.BeginInvoke(new Action(() => { button.SendToBack(); button.BringToFront(); }));
         update();
     }
 
