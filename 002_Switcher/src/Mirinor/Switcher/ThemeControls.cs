@@ -59,13 +59,13 @@ internal static class FormExtensions
     }
 }
 
-/// <summary>A check box whose text stays readable in both themes when it is disabled.</summary>
+/// <summary>A check box of the themed window; SetLight and WindowTheme.Bind give it the palette's colours.</summary>
 internal sealed class ThemeCheckBox : CheckBox
 {
     public ThemeCheckBox() => UseMnemonic = false;
 }
 
-/// <summary>A flat button painted with the window palette.</summary>
+/// <summary>A flat button; SetLight and WindowTheme.Bind give it the palette's colours.</summary>
 internal sealed class ThemeButton : Button
 {
     public ThemeButton() { FlatStyle = FlatStyle.Flat; UseMnemonic = false; }
