@@ -3,6 +3,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Mirinor.slnx -nologo
+# Some tests reach the stand-in server; as root this starts it unless it runs.
+if [ "$(id -u)" = 0 ]; then bash stubs/server/setup; fi
 # The tests get their own home, registry and window table, so they never touch the user's.
 run=$(mktemp -d /tmp/mirinor-tests.XXXXXX)
 trap 'rm -rf "$run"' EXIT
