@@ -7,25 +7,16 @@ namespace Mirinor.Tests;
 /// <summary>The signed catalog the Switcher embeds and the stand-in packages stubs/catalog built for it.</summary>
 public class CatalogStandInTests
 {
-    private static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    private static readonly string Out = Path.Combine(Root, "stubs", "catalog", "out");
-    private static readonly string Envelope = File.ReadAllText(Path.Combine(Out, "catalog.signed.json"));
-    private static readonly string Key = File.ReadAllText(Path.Combine(Root, "002_Switcher", "catalog", "trust-public.pem"));
-    private static readonly Catalog Embedded = new(Envelope, Key);
-
-    private static string FindRoot(string folder) =>
-        File.Exists(Path.Combine(folder, "Mirinor.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder)!);
-
-    private static string Package(CatalogRelease release) =>
-        Path.Combine(Out, "packages", new Uri(release.Url).AbsolutePath.TrimStart('/'));
+    private static readonly string Envelope = File.ReadAllText(Path.Combine(StandIns, "catalog.signed.json"));
+    private static readonly Catalog Embedded = new(Envelope, TrustKey);
 
     [Fact]
     public void EmbeddedEnvelopeVerifiesWithItsKeyAndNotAfterOneChangedByte()
     {
-        Assert.Equal(1, new Catalog(Envelope, Key).Document.Revision);
+        Assert.Equal(1, new Catalog(Envelope, TrustKey).Document.Revision);
         int at = Envelope.IndexOf("\"Payload\": \"", StringComparison.Ordinal) + 40;
         string changed = Envelope[..at] + (Envelope[at] == 'A' ? 'B' : 'A') + Envelope[(at + 1)..];
-        Assert.Equal("Catalog signature is invalid.", Assert.Throws<InvalidDataException>(() => new Catalog(changed, Key)).Message);
+        Assert.Equal("Catalog signature is invalid.", Assert.Throws<InvalidDataException>(() => new Catalog(changed, TrustKey)).Message);
     }
 
     [Fact]
@@ -77,7 +68,7 @@ public class CatalogStandInTests
         var installation = new Installation(ProviderId.VectorXR, release.Version, folder, Path.Combine(folder, release.Executable), release.Key);
         try
         {
-            Environment.SetEnvironmentVariable("MIRINOR_WIN32_CA", Path.Combine(Out, "ca.pem"));
+            Environment.SetEnvironmentVariable("MIRINOR_WIN32_CA", Path.Combine(StandIns, "ca.pem"));
             Embedded.Verify(installation);
             Environment.SetEnvironmentVariable("MIRINOR_WIN32_CA", null);
             Assert.StartsWith("VectorXR's Windows signature could not be verified",

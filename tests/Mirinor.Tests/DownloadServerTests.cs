@@ -7,14 +7,7 @@ namespace Mirinor.Tests;
 /// <summary>Downloads, the catalog feed and the release checks against the running stub server (stubs/server/setup).</summary>
 public class DownloadServerTests
 {
-    private static readonly string Repository = Root(AppContext.BaseDirectory), Out = Path.Combine(Repository, "stubs", "catalog", "out");
-    private static readonly string Key = File.ReadAllText(Path.Combine(Repository, "002_Switcher", "catalog", "trust-public.pem"));
-    private static readonly Catalog Feed = Load("feed.signed.json");
-
-    private static string Root(string folder) =>
-        File.Exists(Path.Combine(folder, "Mirinor.slnx")) ? folder : Root(Path.GetDirectoryName(folder)!);
-
-    private static Catalog Load(string envelope) => new(File.ReadAllText(Path.Combine(Out, envelope)), Key);
+    private static readonly Catalog Feed = StandInCatalog("feed.signed.json");
 
     private static async Task<string> Refused(string url, long limit = 1 << 20) =>
         (await Assert.ThrowsAsync<InvalidDataException>(() => Downloads.Get(new Uri(url), limit))).Message;
@@ -44,11 +37,11 @@ public class DownloadServerTests
     public async Task RefreshSavesTheExactFeedItReviewedAndSwitchesTheCatalog()
     {
         var storage = new Storage(Folder());
-        var catalog = Load("catalog.signed.json");
+        var catalog = StandInCatalog("catalog.signed.json");
 
         Assert.True(await ProviderCatalogUpdates.Refresh(storage, catalog, () => true));
 
-        Assert.Equal(File.ReadAllBytes(Path.Combine(Out, "feed.signed.json")),
+        Assert.Equal(File.ReadAllBytes(Path.Combine(StandIns, "feed.signed.json")),
             File.ReadAllBytes(Path.Combine(storage.Root, ProviderCatalogUpdates.CacheFileName)));
         Assert.Equal(Feed.Document.Revision, catalog.Document.Revision);
         Assert.Equal(Feed.Latest(ProviderId.Tig3r).Key, catalog.Latest(ProviderId.Tig3r).Key);
@@ -58,7 +51,7 @@ public class DownloadServerTests
     public async Task RefreshRefusesAFeedOlderThanTheCurrentCatalog()
     {
         var storage = new Storage(Folder());
-        var catalog = Load("feed-ahead.signed.json");
+        var catalog = StandInCatalog("feed-ahead.signed.json");
 
         var refused = await Assert.ThrowsAsync<InvalidDataException>(() => ProviderCatalogUpdates.Refresh(storage, catalog, () => true));
 
@@ -70,7 +63,7 @@ public class DownloadServerTests
     [Fact]
     public async Task CheckReleasesReportsCurrentAvailableAndAwaitingReviewFromTheServedTags()
     {
-        var embedded = Load("catalog.signed.json");
+        var embedded = StandInCatalog("catalog.signed.json");
         var manager = new ProviderManager(new Storage(Folder()), embedded, new WindowsHost());
         string vector = embedded.Latest(ProviderId.VectorXR).Version;
 

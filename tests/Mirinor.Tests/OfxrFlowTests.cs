@@ -9,13 +9,8 @@ namespace Mirinor.Tests;
 /// <summary>An OFXR fork through StartupLaunch, SwitchCoordinator and ProviderManager with WindowsHost, the tray stand-in and the embedded catalog.</summary>
 public class OfxrFlowTests
 {
-    private static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    private static readonly Catalog Embedded = new(File.ReadAllText(Path.Combine(Root, "stubs", "catalog", "out", "catalog.signed.json")),
-        File.ReadAllText(Path.Combine(Root, "002_Switcher", "catalog", "trust-public.pem")));
+    private static readonly Catalog Embedded = StandInCatalog();
     private readonly WindowsHost host = new();
-
-    private static string FindRoot(string folder) =>
-        File.Exists(Path.Combine(folder, "Mirinor.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder)!);
 
     private SwitchCoordinator Switches(Storage storage) => new(storage, host, Embedded.Verify, Embedded.ValidateCoexistence, Embedded.Get);
 
@@ -26,7 +21,7 @@ public class OfxrFlowTests
         var storage = new Storage(Folder());
         string cached = Path.Combine(storage.Root, "downloads", $"{release.Provider}-{release.Sha256}.zip");
         Directory.CreateDirectory(Path.GetDirectoryName(cached)!);
-        File.Copy(Path.Combine(Root, "stubs", "catalog", "out", "packages", new Uri(release.Url).AbsolutePath.TrimStart('/')), cached);
+        File.Copy(Package(release), cached);
         var game = new GamePreset { Name = "Made-up game", Executable = Path.Combine(storage.Root, "OfxrFlowGame.exe"), Provider = ProviderId.Djules, Versions = { [ProviderId.Djules] = release.Version } };
         File.Copy("/bin/sleep", game.Executable);
         var state = new AppState { Games = [game], ProviderRoot = Path.Combine(storage.Root, "mods") };

@@ -15,6 +15,22 @@ internal static class TestSupport
 
     internal static string PublicPem { get; } = CreatePem();
 
+    /// <summary>The checkout's root; the build writes the stand-ins' packages and catalogs below it.</summary>
+    internal static string Repository { get; } = FindRoot(AppContext.BaseDirectory);
+    internal static string StandIns { get; } = Path.Combine(Repository, "stubs", "catalog", "out");
+    internal static string TrustKey { get; } = File.ReadAllText(Path.Combine(Repository, "002_Switcher", "catalog", "trust-public.pem"));
+
+    private static string FindRoot(string folder) =>
+        File.Exists(Path.Combine(folder, "Mirinor.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder)!);
+
+    /// <summary>A stand-in catalog the build signed, by default the one the Switcher embeds.</summary>
+    internal static Catalog StandInCatalog(string envelope = "catalog.signed.json") =>
+        new(File.ReadAllText(Path.Combine(StandIns, envelope)), TrustKey);
+
+    /// <summary>The built package that a release's URL names.</summary>
+    internal static string Package(CatalogRelease release) =>
+        Path.Combine(StandIns, "packages", new Uri(release.Url).AbsolutePath.TrimStart('/'));
+
     internal static string Folder()
     {
         string path = Path.Combine(Path.GetTempPath(), "mirinor-test-" + Guid.NewGuid().ToString("N"));

@@ -9,10 +9,7 @@ namespace Mirinor.Tests;
 /// <summary>VectorXR through ProviderManager, SwitchCoordinator and WindowsHost with its signed installer, uninstaller and layer stand-ins and the layer helper.</summary>
 public class VectorFlowTests : IDisposable
 {
-    private static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    private static readonly string Out = Path.Combine(Root, "stubs", "catalog", "out");
-    private static readonly Catalog Embedded = new(File.ReadAllText(Path.Combine(Out, "catalog.signed.json")),
-        File.ReadAllText(Path.Combine(Root, "002_Switcher", "catalog", "trust-public.pem")));
+    private static readonly Catalog Embedded = StandInCatalog();
     private readonly WindowsHost host = new();
     private readonly string? trusted = Environment.GetEnvironmentVariable("MIRINOR_WIN32_CA");
     private readonly Storage storage = new(Folder());
@@ -22,7 +19,7 @@ public class VectorFlowTests : IDisposable
     public VectorFlowTests()
     {
         // Only these tests trust the stand-in CA that signed the VectorXR stand-ins.
-        Environment.SetEnvironmentVariable("MIRINOR_WIN32_CA", Path.Combine(Out, "ca.pem"));
+        Environment.SetEnvironmentVariable("MIRINOR_WIN32_CA", Path.Combine(StandIns, "ca.pem"));
         game = new GamePreset { Name = "Made-up game", Executable = Path.Combine(storage.Root, "VectorFlowGame.exe"), Provider = ProviderId.VectorXR };
         state = new AppState { Games = [game], ProviderRoot = Path.Combine(storage.Root, "mods") };
     }
@@ -34,9 +31,6 @@ public class VectorFlowTests : IDisposable
         Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Khronos", false);
         File.Delete(host.VectorSettingsPath);
     }
-
-    private static string FindRoot(string folder) =>
-        File.Exists(Path.Combine(folder, "Mirinor.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder)!);
 
     private ProviderManager Providers => new(storage, Embedded, host);
     private SwitchCoordinator Switches(Catalog? catalog = null) =>
@@ -51,7 +45,7 @@ public class VectorFlowTests : IDisposable
         var release = Embedded.Get(key);
         string cached = Path.Combine(storage.Root, "downloads", $"{release.Provider}-{release.Sha256}{(release.Provider == ProviderId.VectorXR ? ".exe" : ".zip")}");
         Directory.CreateDirectory(Path.GetDirectoryName(cached)!);
-        File.Copy(Path.Combine(Out, "packages", new Uri(release.Url).AbsolutePath.TrimStart('/')), cached, true);
+        File.Copy(Package(release), cached, true);
         return await Providers.Install(release, state, _ => { });
     }
 
