@@ -117,7 +117,7 @@ public sealed partial class MainForm:Form{
     }
     void SetStatus(string text){status.Text=text;status.AccessibleName=text;status.Visible=!string.IsNullOrWhiteSpace(text);}
     public void SetLight(bool light){state.LightTheme=light;
-        Color bg=ColorTranslator.FromHtml(light?"#edf3f7":"#0d1418"),card=ColorTranslator.FromHtml(light?"#ffffff":"#17242a"),text=ColorTranslator.FromHtml(light?"#183142":"#edf7f6"),teal=ColorTranslator.FromHtml(light?"#168060":"#78d8b7"),button=ColorTranslator.FromHtml(light?"#e5eef3":"#20323a");
+        Color bg=WindowTheme.Background(light),card=WindowTheme.Surface(light),text=WindowTheme.Foreground(light),teal=WindowTheme.Accent(light),button=WindowTheme.Control(light);
         void Paint(Control c){c.BackColor=c is Button||c is ComboBox?button:bg;c.ForeColor=text;if(c is Button b)b.FlatAppearance.BorderColor=ColorTranslator.FromHtml(light?"#a9bdc8":"#304a53");foreach(Control child in c.Controls)Paint(child);}Paint(this);
         // Surfaces are painted after the recursive pass so their card color overrides the
         // background. Buttons and combo boxes keep their button color.

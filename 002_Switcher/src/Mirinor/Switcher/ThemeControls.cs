@@ -2,14 +2,14 @@ using System.Runtime.InteropServices;
 
 namespace Mirinor.Switcher;
 
-/// <summary>The window palette that SetLight paints with, shared by dialogs and owner-drawn parts.</summary>
+/// <summary>The window palette, shared by SetLight, dialogs and owner-drawn parts.</summary>
 internal static class WindowTheme
 {
     internal static Color Background(bool light) => ColorTranslator.FromHtml(light ? "#edf3f7" : "#0d1418");
     internal static Color Surface(bool light) => ColorTranslator.FromHtml(light ? "#ffffff" : "#17242a");
     internal static Color Foreground(bool light) => ColorTranslator.FromHtml(light ? "#183142" : "#edf7f6");
     internal static Color Accent(bool light) => ColorTranslator.FromHtml(light ? "#168060" : "#78d8b7");
-    private static Color Control(bool light) => ColorTranslator.FromHtml(light ? "#e5eef3" : "#20323a");
+    internal static Color Control(bool light) => ColorTranslator.FromHtml(light ? "#e5eef3" : "#20323a");
 
     /// <summary>Themes a dialog and everything in it, and its title bar.</summary>
     internal static void Bind(Form form, bool light)
