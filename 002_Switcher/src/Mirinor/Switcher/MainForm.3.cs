@@ -228,13 +228,13 @@ public sealed partial class MainForm:Form{
             SelectedPath=path.Text};if(folder.ShowDialog(dialog)==DialogResult.OK){chosen=folder.SelectedPath;path.Text=chosen;}};
         defaults.Click+=(_,_)=>{chosen=null;path.Text=Path.Combine(storage.Root,"providers");};
         save.Click+=(_,_)=>{try{if(preview)throw new InvalidOperationException("UI preview: folder changes are disabled.");
-            if(chosen!=null){chosen=ProviderPaths.ValidateRoot(chosen);var package=AppContext.BaseDirectory.TrimEnd('\\');
-                // The trailing backslash makes a sibling such as C:\AppMods pass, while C:\App and
+            if(chosen!=null){chosen=ProviderPaths.ValidateRoot(chosen);var package=AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+                // The trailing separator makes a sibling such as C:\AppMods pass, while C:\App and
                 // C:\App\x are rejected.
-                if(chosen.Equals(package,StringComparison.OrdinalIgnoreCase)||chosen.StartsWith(package+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("Choose a folder outside the MIRINOR application package so updates cannot remove your mods.");
+                if(chosen.Equals(package,StringComparison.OrdinalIgnoreCase)||chosen.StartsWith(package+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("Choose a folder outside the MIRINOR application package so updates cannot remove your mods.");
                 // The same prefix rule rejects a root placed inside any existing installation
                 // directory.
-                if(state.Installations.Any(i=>chosen.Equals(i.Directory,StringComparison.OrdinalIgnoreCase)||chosen.StartsWith(i.Directory.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase)))throw new IOException("Choose a root outside existing provider installations.");
+                if(state.Installations.Any(i=>chosen.Equals(i.Directory,StringComparison.OrdinalIgnoreCase)||chosen.StartsWith(i.Directory.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)))throw new IOException("Choose a root outside existing provider installations.");
                 ProviderPaths.CheckWritable(chosen);}
             state.ProviderRoot=chosen;
             storage.Save(state);

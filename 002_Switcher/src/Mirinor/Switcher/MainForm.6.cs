@@ -280,19 +280,19 @@ public sealed partial class MainForm : Form
 
     void Restore()
     {
+        // Placement saving is off while the state is switched to Normal, the bounds are reapplied
+        // and the window is shown, so the Resize handlers cannot persist the in-between sizes.
+        windowPlacementReady = false;
         if (!preview && state.Window is { Width: > 0, Height: > 0 } saved)
         {
-            // Placement saving is off while the state is switched to Normal and the bounds are
-            // reapplied, so the Resize handler cannot persist the in-between sizes.
-            windowPlacementReady = false;
             WindowState = FormWindowState.Normal;
             RestoreWindowPlacement(saved);
             lastVisibleWindowState = WindowState;
-            windowPlacementReady = true;
         }
         else
             WindowState = lastVisibleWindowState;
         CenteredMessageBox.Restore(this);
+        windowPlacementReady = !preview;
     }
 
     void LockInputs(Control parent, List<Control> disabled)

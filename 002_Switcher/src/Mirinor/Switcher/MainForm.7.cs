@@ -101,18 +101,14 @@ public sealed partial class MainForm
     }
 
     // Persist the window placement when minimized and keep MIRINOR available
-    // from the notification area.
+    // from the notification area. Not while Restore shows the window: under Mono it still reads
+    // as minimized until the window manager has mapped it again.
     private void MainFormResized(object? sender, EventArgs e)
     {
-        if (WindowState == FormWindowState.Minimized && !preview)
+        if (WindowState == FormWindowState.Minimized && !preview && windowPlacementReady)
         {
             SaveWindowPlacement();
             Hide();
-            // Mono keeps a hidden window minimized, so showing it again would only minimize and
-            // hide it once more; Restore sets the remembered state when it shows the window.
-            windowPlacementReady = false;
-            WindowState = FormWindowState.Normal;
-            windowPlacementReady = true;
         }
     }
 

@@ -142,11 +142,14 @@ public sealed partial class MainForm:Form{
         // Counted before the preview return so the preview test can see ticks arrive.
         periodicChecks++;
         if(preview)return;
-        if(checkMode==BackgroundCheckMode.VisibleStatus&&Visible)UpdateCurrentSetup();
-        else if(checkMode==BackgroundCheckMode.PendingRemoval)try{providers.TryCompleteVectorRemoval(state,SetStatus);}catch(Exception ex)
+        // Both modes finish a pending VectorXR removal; the visible one then lists the versions, as
+        // Rescan does.
+        bool visibleTick=checkMode==BackgroundCheckMode.VisibleStatus&&Visible;
+        if(visibleTick||checkMode==BackgroundCheckMode.PendingRemoval)try{if(providers.TryCompleteVectorRemoval(state,SetStatus)&&visibleTick)PopulateVersions();}catch(Exception ex)
         {
             storage.Log("Removal check: "+ex.Message);
         }
+        if(visibleTick)UpdateCurrentSetup();
         // Re-evaluated after every tick, so finishing a removal or finishing work stops the timer.
         RefreshPollingMode();
     }
