@@ -203,7 +203,8 @@ public static class OfxrConfiguration
             // Comment lines and lines without '=' are left as they are.
             if (!inside || SafeFiles.StartsWithAny(t, ';', '#') || !t.Contains('=')) continue;
             var key = t[..t.IndexOf('=')].Trim();
-            if (!changes.TryGetValue(key, out var value)) continue;
+            var value = changes.FirstOrDefault(c => c.Key.Equals(key, StringComparison.OrdinalIgnoreCase)).Value;
+            if (value is null) continue;
             lines[i] = $"{key}={value}";
             pending.Remove(key);
         }
@@ -237,13 +238,15 @@ public static class VectorConfiguration
         // seed the new profile below.
         var oldProfiles = frameGen["profiles"]?.AsArray().OfType<JsonObject>()
             .Where(p => p["enabled"]?.GetValue<bool>() ?? false).ToArray() ?? [];
-        // All profiles are disabled first. Only the MIRINOR profile is enabled again below.
+        // The module and all profiles are disabled first. With FG, the module and only the MIRINOR
+        // profile are enabled again below.
         frameGen["enabled"] = false;
         if (frameGen["profiles"] is JsonArray profiles)
             foreach (var profile in profiles.OfType<JsonObject>()) profile["enabled"] = false;
         if (enableFg)
         {
             core["enabled"] = true;
+            frameGen["enabled"] = true;
             var settings = game.For(ProviderId.VectorXR);
             if (settings.Method is not ("interpolate" or "extrapolate")
                 || settings.Multiplier is not ("dynamic" or "auto" or "2x" or "3x" or "4x")

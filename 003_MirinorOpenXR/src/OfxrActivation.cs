@@ -38,7 +38,10 @@ public static class OfxrActivation
         }
         else
         {
-            var dlls = Directory.GetFiles(installation.Directory, LayerDll, SearchOption.AllDirectories);
+            // As above, the x86 copy is left out of the main match.
+            var x86 = Path.GetFullPath(Path.Combine(installation.Directory, X86Dll));
+            var dlls = Directory.GetFiles(installation.Directory, LayerDll, SearchOption.AllDirectories)
+                .Where(p => !string.Equals(Path.GetFullPath(p), x86, StringComparison.OrdinalIgnoreCase)).ToArray();
             var layerVulkan = Directory.GetFiles(installation.Directory, VulkanDll, SearchOption.AllDirectories);
             if (dlls.Length != 1 || layerVulkan.Length > 1) return false;
             mainHash = SafeFiles.HashFile(dlls[0]);

@@ -389,7 +389,7 @@ public sealed class ProviderManager(Storage storage, Catalog catalog, ISwitchHos
             // The verified local tray is passed as a subprocess argv item; never through a shell.
             var startup = ProcessLaunch.ForFile(installation.Executable, false);
             startup.ArgumentList.Add("--settings-only");
-            Process.Start(startup);
+            Process.Start(startup)?.Dispose();
         }
         else if (installation.Provider != ProviderId.VectorXR)
         {
@@ -398,7 +398,7 @@ public sealed class ProviderManager(Storage storage, Catalog catalog, ISwitchHos
                 throw new InvalidOperationException("Apply this OFXR provider first, then use its icon in the Windows notification area.");
             throw new InvalidOperationException("Right-click the active OFXR icon in the Windows notification area for advanced settings. Refresh MIRINOR after making changes.");
         }
-        else Process.Start(new ProcessStartInfo(installation.Executable) { UseShellExecute = false, WorkingDirectory = installation.Directory });
+        else Process.Start(new ProcessStartInfo(installation.Executable) { UseShellExecute = false, WorkingDirectory = installation.Directory })?.Dispose();
     }
 
     public static string ReleaseTag(ProviderId provider, byte[] bytes)

@@ -55,6 +55,7 @@ public class ConfigurationTests
         Assert.Equal((1, 2, "3x", "interpolate"), (values["x"]!.GetValue<int>(), values["y"]!.GetValue<int>(), values["frameMultiplier"]!.GetValue<string>(), values["synthesisMode"]!.GetValue<string>()));
         Assert.False(profiles[1]!["enabled"]!.GetValue<bool>());
         Assert.True(doc["core"]!["enabled"]!.GetValue<bool>());
+        Assert.True(doc["modules"]!["framegen"]!["enabled"]!.GetValue<bool>());
         Assert.Single(doc["applications"]!.AsArray());
 
         var off = JsonNode.Parse(VectorConfiguration.Patch(existing, game, false, false))!;

@@ -38,6 +38,7 @@ public class OfxrFlowTests
             await StartupLaunch.Apply(storage, state, host, Embedded, game);
             Assert.Equal(djules.Executable, host.RunningTray());
             Assert.True(OfxrActivation.Matches(djules, host.Layers(), Embedded.Get(djules.CatalogKey)));
+            Assert.True(OfxrActivation.Matches(djules, host.Layers()));
             Assert.Contains("nvidia_input_scale=25", File.ReadAllText(host.TraySettingsPath));
             Assert.Equal((ProviderId.Djules, Switches(storage).Fingerprint()), (storage.Load().ActiveProvider, storage.Load().LastAppliedFingerprint));
 
