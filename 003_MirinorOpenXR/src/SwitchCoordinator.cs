@@ -19,17 +19,12 @@ public sealed class SwitchCoordinator(
     /// running switch.
     /// </summary>
     private readonly SemaphoreSlim gate = new(1, 1);
-    private Storage iy = storage;
-    private ISwitchHost iz = host;
-    private Action<Installation> ja = verifyInstallation;
-    private Action<Installation, Installation>? jb = verifyCoexistence;
-    private Func<string, CatalogRelease?>? jc = resolveRelease;
     public bool Busy { get; private set; }
     /// <summary>
     /// Only CompleteJournal deletes the journal, so this stays true after a crash or a failed
     /// rollback.
     /// </summary>
-    public bool RecoveryPending => File.Exists(iy.JournalPath);
+    public bool RecoveryPending => File.Exists(storage.JournalPath);
 
     /// <summary>
     /// Layers and tig3rmast3r paths are sorted first, so enumeration order never changes the hash.
@@ -38,9 +33,9 @@ public sealed class SwitchCoordinator(
     public string Fingerprint()
     {
         var layers = string.Join('\n',
-            iz.Layers().OrderBy(r => r.Identity, StringComparer.Ordinal).Select(r => Json.Write(r)));
+            host.Layers().OrderBy(r => r.Identity, StringComparer.Ordinal).Select(r => Json.Write(r)));
         var tig3r = new StringBuilder();
-        foreach (var p in iz.Tig3rConfigurationPaths().Where(File.Exists).Order(StringComparer.OrdinalIgnoreCase))
+        foreach (var p in host.Tig3rConfigurationPaths().Where(File.Exists).Order(StringComparer.OrdinalIgnoreCase))
         {
             SafeFiles.NoLinks(p);
             if (new FileInfo(p).Length > 1024 * 1024)
@@ -48,9 +43,9 @@ public sealed class SwitchCoordinator(
             tig3r.Append('\n').Append(p).Append('\n').Append(SafeFiles.HashFile(p));
         }
         return SafeFiles.Hash(Encoding.UTF8.GetBytes(layers + "\n" +
-            SafeFiles.HashFile(iz.TraySettingsPath) + "\n" +
-            SafeFiles.HashFile(iz.VectorSettingsPath) + "\n" +
-            iz.RunningTray() + tig3r));
+            SafeFiles.HashFile(host.TraySettingsPath) + "\n" +
+            SafeFiles.HashFile(host.VectorSettingsPath) + "\n" +
+            host.RunningTray() + tig3r));
     }
 
     public async Task Apply(AppState state, GamePreset game, Installation? selected, string observedFingerprint)
@@ -61,32 +56,32 @@ public sealed class SwitchCoordinator(
         {
             if (RecoveryPending) throw new InvalidOperationException(
                 "Recover the interrupted operation before applying another setup.");
-            iz.RequireIdle(state.Games);
+            host.RequireIdle(state.Games);
             // Nothing is written if anything changed since the caller read the fingerprint.
             if (Fingerprint() != observedFingerprint)
                 throw new InvalidOperationException("Provider settings or layers changed outside MIRINOR. Refresh and review before applying.");
             if (game.Provider != ProviderId.Off &&
                 (selected is null || selected.Provider != game.Provider))
                 throw new InvalidOperationException("Install or select a verified provider version first.");
-            if (selected is not null) ja(selected);
+            if (selected is not null) verifyInstallation(selected);
             if (game.KeepVectorFeatures && !game.ExperimentalAcknowledged)
                 throw new InvalidOperationException("Acknowledge experimental coexistence before keeping VectorXR features.");
-            var layers = iz.Layers();
+            var layers = host.Layers();
             if (game.KeepVectorFeatures || game.Provider == ProviderId.VectorXR)
             {
                 var vector = state.Installations.SingleOrDefault(i => i.Provider == ProviderId.VectorXR) ??
                     throw new InvalidOperationException("Import or install a catalog-reviewed VectorXR version first.");
-                ja(vector);
+                verifyInstallation(vector);
                 if (game.KeepVectorFeatures && selected is not null && ProviderInfo.IsOfxr(selected.Provider))
-                    jb?.Invoke(selected, vector);
+                    verifyCoexistence?.Invoke(selected, vector);
                 // Exactly one VectorXR registration with View 64 must exist. Zero or two both
                 // fail.
                 if (layers.Count(r => r.Vector && r.View == 64) != 1)
                     throw new InvalidOperationException("Install or repair VectorXR first. Exactly one 64-bit registration is required.");
-                if (!File.Exists(iz.VectorSettingsPath))
+                if (!File.Exists(host.VectorSettingsPath))
                     throw new InvalidOperationException("Open VectorXR once to initialize its settings, then close it and retry.");
             }
-            var running = iz.RunningTray();
+            var running = host.RunningTray();
             var previousTray = running is null
                 ? null
                 : state.Installations.SingleOrDefault(i => i.Executable.Equals(running, StringComparison.OrdinalIgnoreCase));
@@ -94,7 +89,7 @@ public sealed class SwitchCoordinator(
             // Otherwise rollback would have nothing to restart.
             if (running is not null && previousTray is null)
                 throw new InvalidOperationException("An unmanaged OFXR tray is running. Close it or import its verified installation first.");
-            if (previousTray is not null) ja(previousTray);
+            if (previousTray is not null) verifyInstallation(previousTray);
             if (running is null && layers.Any(r => r.Ofxr && r.Enabled))
                 throw new InvalidOperationException("An OFXR registration is active without its tray. Disarm it with its original provider before switching.");
             // The JSON round trip deep-copies state, so later edits to state leave the recovery
@@ -108,10 +103,10 @@ public sealed class SwitchCoordinator(
                 .Where(r => r.Vector && r.Value != (!enableVector ? 1 : 0))
                 .Select(r => new RegistryChange(r, !enableVector ? 1 : 0))
                 .ToList();
-            if (File.Exists(iz.VectorSettingsPath))
+            if (File.Exists(host.VectorSettingsPath))
             {
-                var originalPath = Path.Combine(iy.Root, "vector-framegen-original.json");
-                var settings = JsonNode.Parse(File.ReadAllText(iz.VectorSettingsPath))!.AsObject();
+                var originalPath = Path.Combine(storage.Root, "vector-framegen-original.json");
+                var settings = JsonNode.Parse(File.ReadAllText(host.VectorSettingsPath))!.AsObject();
                 if (settings["version"]?.GetValue<int>() != 3)
                     throw new InvalidDataException("Unknown VectorXR configuration format. Settings were not changed.");
                 // The first run stores the untouched framegen block. Later runs merge managed
@@ -129,8 +124,8 @@ public sealed class SwitchCoordinator(
                 }
                 var changed = ProviderAdapters.For(ProviderId.VectorXR).PrepareConfiguration(settings.ToJsonString(), game,
                     game.Provider == ProviderId.VectorXR, game.KeepVectorFeatures);
-                AddFile(journal, iz.VectorSettingsPath, Encoding.UTF8.GetBytes(changed));
-                var lastPath = Path.Combine(iy.Root, "vector-framegen-last.json");
+                AddFile(journal, host.VectorSettingsPath, Encoding.UTF8.GetBytes(changed));
+                var lastPath = Path.Combine(storage.Root, "vector-framegen-last.json");
                 var lastProfiles = JsonNode.Parse(changed)!["modules"]!["framegen"];
                 AddFile(journal, lastPath, Encoding.UTF8.GetBytes(lastProfiles!.ToJsonString()));
             }
@@ -138,36 +133,36 @@ public sealed class SwitchCoordinator(
             // A tig3rmast3r tray keeps per-game settings. Other trays use the shared tray settings
             // file.
             var previousSettings = previousTray?.Provider == ProviderId.Tig3r && applied is not null
-                ? iz.Tig3rGameSettingsPath(applied) : iz.TraySettingsPath;
+                ? host.Tig3rGameSettingsPath(applied) : host.TraySettingsPath;
             // Saves the outgoing tray's live settings as the active game's preset, so switching
             // back restores them.
             if (previousTray is not null && state.ActiveGameId is not null)
-                AddFile(journal, iy.PresetPath(state.ActiveGameId, previousTray.Provider, previousTray.Version), Read(previousSettings));
+                AddFile(journal, storage.PresetPath(state.ActiveGameId, previousTray.Provider, previousTray.Version), Read(previousSettings));
             string? nativeTarget = null;
             var nativeSeed = "";
             CatalogRelease? nativeRelease = null;
             var nativeFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (selected?.Provider == ProviderId.Tig3r || previousTray?.Provider == ProviderId.Tig3r)
             {
-                nativeFiles.Add(iz.Tig3rSettingsPath);
+                nativeFiles.Add(host.Tig3rSettingsPath);
                 if (previousTray?.Provider == ProviderId.Tig3r && applied is not null) nativeFiles.Add(previousSettings);
                 if (selected?.Provider == ProviderId.Tig3r)
                 {
-                    nativeTarget = iz.Tig3rGameSettingsPath(game);
+                    nativeTarget = host.Tig3rGameSettingsPath(game);
                     nativeFiles.Add(nativeTarget);
-                    var seed = iy.PresetPath(game.Id, selected.Provider, selected.Version);
+                    var seed = storage.PresetPath(game.Id, selected.Provider, selected.Version);
                     // Seed order: the saved preset for this game and version, then the global
                     // tig3rmast3r settings, then empty.
-                    nativeSeed = File.Exists(seed) ? File.ReadAllText(seed) : File.Exists(iz.Tig3rSettingsPath) ? File.ReadAllText(iz.Tig3rSettingsPath) : "";
-                    nativeRelease = jc?.Invoke(selected.CatalogKey) ?? throw new InvalidDataException("Verified tig3rmast3r settings metadata is required.");
+                    nativeSeed = File.Exists(seed) ? File.ReadAllText(seed) : File.Exists(host.Tig3rSettingsPath) ? File.ReadAllText(host.Tig3rSettingsPath) : "";
+                    nativeRelease = resolveRelease?.Invoke(selected.CatalogKey) ?? throw new InvalidDataException("Verified tig3rmast3r settings metadata is required.");
                 }
                 // Unchanged native files are journaled too, so rollback checks and restores them.
                 foreach (var path in nativeFiles) AddFile(journal, path, Read(path));
                 if (nativeTarget is not null)
                 {
                     // A missing global tig3rmast3r settings file is created with defaults.
-                    if (!File.Exists(iz.Tig3rSettingsPath))
-                        AddFile(journal, iz.Tig3rSettingsPath, Encoding.UTF8.GetBytes(Tig3rConfiguration.Patch("", EngineSettings.Defaults(ProviderId.Tig3r), true)));
+                    if (!File.Exists(host.Tig3rSettingsPath))
+                        AddFile(journal, host.Tig3rSettingsPath, Encoding.UTF8.GetBytes(Tig3rConfiguration.Patch("", EngineSettings.Defaults(ProviderId.Tig3r), true)));
                     // An existing per-game file takes priority over the seed.
                     var seed = File.Exists(nativeTarget) ? File.ReadAllText(nativeTarget) : nativeSeed;
                     var prepared = Encoding.UTF8.GetBytes(ProviderAdapters.For(ProviderId.Tig3r)
@@ -177,34 +172,34 @@ public sealed class SwitchCoordinator(
             }
             if (selected?.Provider is ProviderId.Djules or ProviderId.Elliott)
             {
-                var presetPath = iy.PresetPath(game.Id, selected.Provider, selected.Version);
+                var presetPath = storage.PresetPath(game.Id, selected.Provider, selected.Version);
                 var saved = File.Exists(presetPath) ? File.ReadAllText(presetPath) : "";
                 // If this game and provider are already active, the live tray settings are newer
                 // than the stored preset.
-                if (state.ActiveGameId == game.Id && state.ActiveProvider == selected.Provider && File.Exists(iz.TraySettingsPath))
-                    saved = File.ReadAllText(iz.TraySettingsPath);
-                var release = jc?.Invoke(selected.CatalogKey);
+                if (state.ActiveGameId == game.Id && state.ActiveProvider == selected.Provider && File.Exists(host.TraySettingsPath))
+                    saved = File.ReadAllText(host.TraySettingsPath);
+                var release = resolveRelease?.Invoke(selected.CatalogKey);
                 if (release is not null) ProviderAdapters.For(selected.Provider).ValidateCapabilities(release, game.For(selected.Provider));
                 var ofxr = Encoding.UTF8.GetBytes(ProviderAdapters.For(selected.Provider)
                     .PrepareConfiguration(saved, game, true, false, release));
-                AddFile(journal, iz.TraySettingsPath, ofxr);
+                AddFile(journal, host.TraySettingsPath, ofxr);
             }
-            else AddFile(journal, iz.TraySettingsPath, Read(iz.TraySettingsPath));
+            else AddFile(journal, host.TraySettingsPath, Read(host.TraySettingsPath));
             // From here on a crash leaves a journal behind and RecoveryPending becomes true.
-            SafeFiles.AtomicWrite(iy.JournalPath, Json.Write(journal));
+            SafeFiles.AtomicWrite(storage.JournalPath, Json.Write(journal));
             try
             {
-                await iz.StopTray();
+                await host.StopTray();
                 // Stopping the tray may flush its settings. Before values are re-read here,
                 // otherwise the tray's own writes would fail RequireCurrent below. The outgoing
                 // preset takes the settings as flushed.
                 for (var i = 0; i < journal.Files.Count; i++)
                 {
                     var file = journal.Files[i];
-                    if (file.Path == iz.TraySettingsPath)
+                    if (file.Path == host.TraySettingsPath)
                         journal.Files[i] = file with { Before = Read(file.Path) };
                     else if (previousTray is not null && state.ActiveGameId is not null &&
-                             file.Path == iy.PresetPath(state.ActiveGameId, previousTray.Provider, previousTray.Version))
+                             file.Path == storage.PresetPath(state.ActiveGameId, previousTray.Provider, previousTray.Version))
                         journal.Files[i] = file with { After = Read(previousSettings) };
                     else if (nativeFiles.Contains(file.Path))
                     {
@@ -223,9 +218,9 @@ public sealed class SwitchCoordinator(
                 // Persists the rebased Before values before the first write, so recovery compares
                 // against them.
                 journal.Phase = "Applying";
-                SafeFiles.AtomicWrite(iy.JournalPath, Json.Write(journal));
+                SafeFiles.AtomicWrite(storage.JournalPath, Json.Write(journal));
                 // Re-checked because games may have started while the tray was stopping.
-                iz.RequireIdle(state.Games);
+                host.RequireIdle(state.Games);
                 foreach (var file in journal.Files)
                 {
                     // allowAfter is false, so any edit since rebasing aborts before that file is
@@ -233,13 +228,13 @@ public sealed class SwitchCoordinator(
                     RequireCurrent(file, allowAfter: false);
                     Write(file.Path, file.After);
                 }
-                await iz.SetVector(journal.Registry);
+                await host.SetVector(journal.Registry);
                 if (selected is not null && ProviderInfo.IsOfxr(selected.Provider))
                 {
-                    ja(selected);
+                    verifyInstallation(selected);
                     try
                     {
-                        await iz.StartTray(selected.Executable);
+                        await host.StartTray(selected.Executable);
                     }
                     finally
                     {
@@ -249,36 +244,36 @@ public sealed class SwitchCoordinator(
                         // settings were journaled above.
                         if (selected.Provider == ProviderId.Tig3r)
                         {
-                            var settingsIndex = journal.Files.FindIndex(f => f.Path == iz.Tig3rSettingsPath);
+                            var settingsIndex = journal.Files.FindIndex(f => f.Path == host.Tig3rSettingsPath);
                             var file = journal.Files[settingsIndex];
                             var current = Read(file.Path);
                             if (current is not null && file.After is not null &&
                                 Tig3rConfiguration.SameOutsideTray(file.After, current))
                             {
                                 journal.Files[settingsIndex] = file with { After = current };
-                                SafeFiles.AtomicWrite(iy.JournalPath, Json.Write(journal));
+                                SafeFiles.AtomicWrite(storage.JournalPath, Json.Write(journal));
                             }
                         }
                     }
                 }
                 // A verification failure throws into the rollback below.
-                await iz.Verify(selected, game.KeepVectorFeatures,
-                    selected is null ? null : jc?.Invoke(selected.CatalogKey));
+                await host.Verify(selected, game.KeepVectorFeatures,
+                    selected is null ? null : resolveRelease?.Invoke(selected.CatalogKey));
                 state.ActiveGameId = game.Id;
                 state.ActiveProvider = game.Provider;
                 state.AppliedSetup = Json.Read<GamePreset>(Json.Write(game));
                 state.LastAppliedFingerprint = Fingerprint();
-                iy.Save(state);
+                storage.Save(state);
                 // Committed is persisted before the journal is deleted. Recover then finishes the
                 // cleanup without rolling back.
                 journal.Phase = "Committed";
-                SafeFiles.AtomicWrite(iy.JournalPath, Json.Write(journal));
+                SafeFiles.AtomicWrite(storage.JournalPath, Json.Write(journal));
                 CompleteJournal(journal);
-                iy.Log($"Applied {game.Provider} for {game.Name}. Ready for next launch; no in-game performance claim.");
+                storage.Log($"Applied {game.Provider} for {game.Name}. Ready for next launch; no in-game performance claim.");
             }
             catch (Exception ex)
             {
-                iy.Log("Switch failed: " + ex.Message);
+                storage.Log("Switch failed: " + ex.Message);
                 // If rollback fails, CompleteJournal is never reached, so the journal stays for a
                 // later Recover.
                 try { await Rollback(journal, state); }
@@ -300,8 +295,8 @@ public sealed class SwitchCoordinator(
         try
         {
             if (!RecoveryPending) return;
-            iz.RequireIdle(state.Games);
-            var journal = Json.Read<SwitchJournal>(File.ReadAllText(iy.JournalPath));
+            host.RequireIdle(state.Games);
+            var journal = Json.Read<SwitchJournal>(File.ReadAllText(storage.JournalPath));
             ValidateJournal(journal);
             // State was already saved, so only cleanup remains.
             if (journal.Phase == "Committed") { CompleteJournal(journal); return; }
@@ -313,11 +308,11 @@ public sealed class SwitchCoordinator(
     private async Task Rollback(SwitchJournal journal, AppState state)
     {
         ValidateJournal(journal);
-        iz.RequireIdle(state.Games);
+        host.RequireIdle(state.Games);
         // Every file is checked before the tray stops or anything is written.
         foreach (var file in journal.Files) RequireCurrent(file, allowAfter: true);
-        await iz.StopTray();
-        var current = iz.Layers();
+        await host.StopTray();
+        var current = host.Layers();
         var registryRestore = new List<RegistryChange>();
         foreach (var change in journal.Registry)
         {
@@ -330,7 +325,7 @@ public sealed class SwitchCoordinator(
             if (live.Value != change.Before.Value)
                 registryRestore.Add(new RegistryChange(live, change.Before.Value));
         }
-        await iz.SetVector(registryRestore);
+        await host.SetVector(registryRestore);
         // Undoes file writes in the reverse order they were applied.
         foreach (var file in ((IEnumerable<FileMutation>)journal.Files).Reverse())
         {
@@ -339,18 +334,18 @@ public sealed class SwitchCoordinator(
         }
         if (journal.PreviousTray is not null)
         {
-            ja(journal.PreviousTray);
-            await iz.StartTray(journal.PreviousTray.Executable);
+            verifyInstallation(journal.PreviousTray);
+            await host.StartTray(journal.PreviousTray.Executable);
         }
         // VectorXR expectations come from the live, restored layers.
         if (journal.PreviousTray is not null)
-            await iz.Verify(journal.PreviousTray, iz.Layers().Any(r => r.Vector && r.Enabled),
-                jc?.Invoke(journal.PreviousTray.CatalogKey));
+            await host.Verify(journal.PreviousTray, host.Layers().Any(r => r.Vector && r.Enabled),
+                resolveRelease?.Invoke(journal.PreviousTray.CatalogKey));
         state.ActiveGameId = journal.Previous.ActiveGameId;
         state.ActiveProvider = journal.Previous.ActiveProvider;
         state.AppliedSetup = journal.Previous.AppliedSetup;
         state.LastAppliedFingerprint = Fingerprint();
-        iy.Save(state);
+        storage.Save(state);
         journal.Phase = "Recovered";
         CompleteJournal(journal);
     }
@@ -366,25 +361,25 @@ public sealed class SwitchCoordinator(
             throw new InvalidDataException("Unknown recovery journal.");
         var allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            iz.TraySettingsPath, iz.VectorSettingsPath,
-            Path.Combine(iy.Root, "vector-framegen-original.json"),
-            Path.Combine(iy.Root, "vector-framegen-last.json"),
-            iz.Tig3rSettingsPath
+            host.TraySettingsPath, host.VectorSettingsPath,
+            Path.Combine(storage.Root, "vector-framegen-original.json"),
+            Path.Combine(storage.Root, "vector-framegen-last.json"),
+            host.Tig3rSettingsPath
         };
         foreach (var game in journal.Previous.Games.Concat(
             journal.Previous.AppliedSetup is null ? [] : [journal.Previous.AppliedSetup]))
         {
             // Games without an executable get no per-game tig3rmast3r path.
-            if (!string.IsNullOrWhiteSpace(game.Executable)) allowed.Add(iz.Tig3rGameSettingsPath(game));
+            if (!string.IsNullOrWhiteSpace(game.Executable)) allowed.Add(host.Tig3rGameSettingsPath(game));
             foreach (var installation in journal.Previous.Installations.Where(i =>
                          ProviderInfo.IsOfxr(i.Provider)))
-                allowed.Add(iy.PresetPath(game.Id, installation.Provider, installation.Version));
+                allowed.Add(storage.PresetPath(game.Id, installation.Provider, installation.Version));
         }
         if (journal.Files.Any(f => !allowed.Contains(f.Path)) ||
             journal.Files.Select(f => f.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count() !=
                 journal.Files.Count)
             throw new InvalidDataException("Recovery contains an unexpected file.");
-        if (journal.PreviousTray is not null) ja(journal.PreviousTray);
+        if (journal.PreviousTray is not null) verifyInstallation(journal.PreviousTray);
         if (journal.Registry.Any(c =>
                 !c.Before.Vector || c.Before.Key != "SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit" ||
                     c.Before.Value is not (0 or 1) || c.After is not (0 or 1)))
@@ -393,7 +388,7 @@ public sealed class SwitchCoordinator(
     private void CompleteJournal(SwitchJournal journal)
     {
         // The journal is deleted first, so RecoveryPending is false before cleanup runs.
-        File.Delete(iy.JournalPath); iy.CleanupCompletedOperations();
+        File.Delete(storage.JournalPath); storage.CleanupCompletedOperations();
     }
     private static byte[]? Read(string path)
     {
