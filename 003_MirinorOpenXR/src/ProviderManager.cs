@@ -325,13 +325,13 @@ public sealed class ProviderManager(Storage storage, Catalog catalog, ISwitchHos
             }
         }
         var changes = new List<RegistryChange>();
-        foreach (var issue in host.Layers().Where(r => r.Vector))
+        foreach (var registration in host.Layers().Where(r => r.Vector))
         {
             // Layers missing from the journal were added by the installer and get 1, which the
             // completion message reports as disabled. Only 0 and 1 are accepted.
-            var desired = journal.Registrations.FirstOrDefault(r => r.Identity == issue.Identity)?.Value ?? 1;
+            var desired = journal.Registrations.FirstOrDefault(r => r.Identity == registration.Identity)?.Value ?? 1;
             if (desired is not (0 or 1)) throw new InvalidDataException("Invalid recovery flag.");
-            if (issue.Value != desired) changes.Add(new(issue, desired));
+            if (registration.Value != desired) changes.Add(new(registration, desired));
         }
         await host.SetVector(changes);
         // Restores settings and frame-generation files exactly as captured, deleting any that did
@@ -454,9 +454,9 @@ public sealed class ProviderManager(Storage storage, Catalog catalog, ISwitchHos
             throw new InvalidOperationException("Use Recover operation before removing a provider.");
         catalog.Verify(installation);
         if (installation.Provider == ProviderId.VectorXR) Authenticode.RequireDienerTech(Uninstaller(installation));
-        var expected = new SwitchCoordinator(storage, host, catalog.Verify, catalog.ValidateCoexistence, catalog.Get);
+        var switches = new SwitchCoordinator(storage, host, catalog.Verify, catalog.ValidateCoexistence, catalog.Get);
         // The live fingerprint must equal the one the user reviewed.
-        if (expected.Fingerprint() != observedFingerprint)
+        if (switches.Fingerprint() != observedFingerprint)
             throw new InvalidOperationException("Provider settings changed. Use Rescan setup and review before removing.");
         // Snapshot taken before deactivation changes the flags, so recovery restores the
         // pre-removal state.
@@ -483,7 +483,7 @@ public sealed class ProviderManager(Storage storage, Catalog catalog, ISwitchHos
             }
             if (fallback is null) cleanup.Provider = ProviderId.Off;
             status("Deactivating the provider before removal…");
-            await expected.Apply(state, cleanup, fallback, observedFingerprint);
+            await switches.Apply(state, cleanup, fallback, observedFingerprint);
         }
         host.RequireIdle(state.Games);
         // Verified again because Apply ran in between.
@@ -503,7 +503,7 @@ public sealed class ProviderManager(Storage storage, Catalog catalog, ISwitchHos
             throw new InvalidOperationException("This OFXR installation still has a layer registration. Close its tray and use Rescan setup before removing it. No package files were removed.");
         // The fingerprint is taken after deactivation, so the backup step compares against the
         // post-Apply state.
-        try { await RemoveOfxrFiles(installation, state, status, expected.Fingerprint()); }
+        try { await RemoveOfxrFiles(installation, state, status, switches.Fingerprint()); }
         finally { storage.CleanupCompletedOperations(); }
     }
 

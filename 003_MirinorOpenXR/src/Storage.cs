@@ -28,13 +28,13 @@ public sealed class Storage
      int files=0,deferred=0;long bytes=0;void Track(string path){SafeFiles.NoLinks(path);long size=new FileInfo(path).Length;File.Delete(path);files++;bytes+=size;}
      // The listing is copied first because entries are deleted while iterating. A failing entry is
      // counted as deferred and the rest continue.
-     foreach(var folder in new[]{"backups","downloads"})try{string backups=SafeFiles.Child(Root,folder);if(!Directory.Exists(backups))continue;foreach(string path in Directory.EnumerateFileSystemEntries(backups).ToArray())try{SafeFiles.NoLinks(path);string n=Path.GetFileName(path);
+     foreach(var folder in new[]{"backups","downloads"})try{string directory=SafeFiles.Child(Root,folder);if(!Directory.Exists(directory))continue;foreach(string path in Directory.EnumerateFileSystemEntries(directory).ToArray())try{SafeFiles.NoLinks(path);string n=Path.GetFileName(path);
             if(folder=="downloads"){
              if(Regex.IsMatch(n,@"^(?:(?:Djules|Elliott|Tig3r)-[a-f0-9]{64}\.zip|VectorXR-[a-f0-9]{64}\.exe)$")&&File.Exists(path))Track(path);
             }else if(File.Exists(path)&&Regex.IsMatch(n,@"^(?:(?:vector-(?:install|post-installer|before-review)-)?\d{8}-\d{6}-\d{7}|vector-version-[a-f0-9]{16})\.json$"))Track(path);
             else if(Directory.Exists(path)&&Regex.IsMatch(n,@"^removed-[a-f0-9]{32}$")&&!DeleteCompletedRemoval(path,Track))deferred++;
             }catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException){deferred++;Log($"Deferred temporary-file cleanup: {path} ({ex.Message})");}
-            if(!Directory.EnumerateFileSystemEntries(backups).Any())Directory.Delete(backups,false);
+            if(!Directory.EnumerateFileSystemEntries(directory).Any())Directory.Delete(directory,false);
         }catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){deferred++;Log($"Deferred temporary-folder cleanup: {ex.Message}");}
      try{DeleteUnusedPresets(Load(),Track);}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException){deferred++;Log($"Deferred preset cleanup: {ex.Message}");}return new(files,bytes,false,deferred);}
     private bool DeleteCompletedRemoval(string directory,Action<string> deleteFile)

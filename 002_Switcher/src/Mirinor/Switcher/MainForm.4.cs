@@ -76,14 +76,14 @@ public sealed partial class MainForm : Form
 
         foreach (var pair in choices)
         {
-            var status = WindowTheme.Surface(state.LightTheme);
+            var surface = WindowTheme.Surface(state.LightTheme);
             var text = WindowTheme.Foreground(state.LightTheme);
             bool editingTab = pair.Key == selected;
             bool isApplied = appliedVerified && state.ActiveProvider == pair.Key;
             pair.Value.Text = ProviderInfo.NameOf(pair.Key);
             pair.Value.AccessibleName = ProviderInfo.NameOf(pair.Key)
                 + (isApplied ? ", applied" : ", not applied") + (editingTab ? ", editing this tab" : "");
-            pair.Value.BackColor = isApplied ? WindowTheme.Accent(state.LightTheme) : status;
+            pair.Value.BackColor = isApplied ? WindowTheme.Accent(state.LightTheme) : surface;
             pair.Value.ForeColor = isApplied
                 ? (state.LightTheme ? Color.White : WindowTheme.Background(false))
                 : text;

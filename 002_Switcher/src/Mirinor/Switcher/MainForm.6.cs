@@ -72,7 +72,7 @@ public sealed partial class MainForm : Form
         game.Tag = GameDiscovery.Labels(state.Games);
         foreach (GamePreset item in state.Games) game.Items.Add(item);
         // Falls back to the loaded game when no startup game is saved or its id no longer exists.
-        game.SelectedItem = state.Games.FirstOrDefault(id => id.Id == state.Startup.GameId) ?? loadedGame;
+        game.SelectedItem = state.Games.FirstOrDefault(g => g.Id == state.Startup.GameId) ?? loadedGame;
         Add(game);
         ComboBox provider = Combo();
         provider.Width = 250;

@@ -232,8 +232,8 @@ public sealed partial class MainForm:Form{
         combo.DrawItem+=delegate(object? _,DrawItemEventArgs e){using var background=new SolidBrush(combo.BackColor);e.Graphics.FillRectangle(background,e.Bounds);
             // Tag selects the extra behaviour: a Dictionary maps preset ids to display names, a
             // HashSet marks installed names, and a ProviderId changes the "hybrid" label.
-            var text=e.Index>=0?combo.GetItemText(combo.Items[e.Index])??"":"";if(e.Index>=0&&combo.Items[e.Index] is GamePreset preset&&combo.Tag is Dictionary<string,string> acknowledgements)
-                text=acknowledgements.GetValueOrDefault(preset.Id,preset.Name);if(combo.Tag is HashSet<string> installed&&installed.Contains(text))text+=" • installed";
+            var text=e.Index>=0?combo.GetItemText(combo.Items[e.Index])??"":"";if(e.Index>=0&&combo.Items[e.Index] is GamePreset preset&&combo.Tag is Dictionary<string,string> labels)
+                text=labels.GetValueOrDefault(preset.Id,preset.Name);if(combo.Tag is HashSet<string> installed&&installed.Contains(text))text+=" • installed";
             // Two passes map raw values to labels; text that matches no case is drawn unchanged.
             text=text switch{
                 "upper_left"=>"Upper left","upper_right"=>"Upper right","lower_left"=>"Lower left","lower_right"=>"Lower right",

@@ -49,8 +49,8 @@ internal static class Program
             }
             // Each preview gets a fresh data folder under fixture-data, so repeated runs never
             // share state.
-            var storage2 = storage = new Storage(uiPreview ? Path.Combine(Path.GetFullPath(args[1]), "fixture-data", Guid.NewGuid().ToString("N")) : null); var state = storage2.Load();
-            if (!uiPreview) storage2.CleanupCompletedOperations();
+            var appStorage = storage = new Storage(uiPreview ? Path.Combine(Path.GetFullPath(args[1]), "fixture-data", Guid.NewGuid().ToString("N")) : null); var state = appStorage.Load();
+            if (!uiPreview) appStorage.CleanupCompletedOperations();
             // Discovery only runs when no games are saved, so an existing list is kept.
             if (uiPreview) state.Games.Add(new() { Name = "Microsoft Flight Simulator 2024", Executable = @"C:\MSFS2024\FlightSimulator2024.exe", Provider = ProviderId.VectorXR });
             else if (state.Games.Count == 0) state.Games.AddRange(GameDiscovery.Discover());
@@ -71,17 +71,17 @@ internal static class Program
                     // When an update starts, this process exits with 0.
                     if (AppUpdate.Startup(AppContext.BaseDirectory)) return 0;
                 }
-                catch (Exception updateError) { storage2.Log("Startup update deferred: " + updateError.Message); }
+                catch (Exception updateError) { appStorage.Log("Startup update deferred: " + updateError.Message); }
             }
             var catalog = new Catalog(Resource("catalog.signed.json"), Resource("trust-public.pem"));
-            if (!uiPreview) ProviderCatalogUpdates.LoadSaved(storage2, catalog);
+            if (!uiPreview) ProviderCatalogUpdates.LoadSaved(appStorage, catalog);
             // On failure, the main form opens showing the error message.
-            if (options.ApplyOnce) return ApplyCommand(storage2, state, options, preset => StartupLaunch.Apply(storage2, state, host, catalog, preset), message =>
+            if (options.ApplyOnce) return ApplyCommand(appStorage, state, options, preset => StartupLaunch.Apply(appStorage, state, host, catalog, preset), message =>
             {
-                using var form = new MainForm(storage2, state, host, catalog, false, false, message);
+                using var form = new MainForm(appStorage, state, host, catalog, false, false, message);
                 Application.Run(form);
             });
-            using var main = new MainForm(storage2, state, host, catalog, uiPreview, options.Minimized);
+            using var main = new MainForm(appStorage, state, host, catalog, uiPreview, options.Minimized);
             if (uiIdlePreview) main.Shown += async (_, _) => await main.VerifyBackgroundPreview(Path.GetFullPath(args[1]));
             // Passes the suffix after the last hyphen, for example "--ui-exit-busy" gives "busy".
             if (uiExitPreview) main.Shown += async (_, _) => await main.RunExitUiScenario(args[0][(args[0].LastIndexOf('-') + 1)..], Path.GetFullPath(args[1]));
@@ -99,10 +99,10 @@ internal static class Program
                     var preset = state.Games[0];
                     // Seeds a note so the notes screenshots include history. applied is false, so
                     // the confirm box is visible.
-                    storage2.AddNote(new(DateTimeOffset.Now, preset.Name, preset.Executable, preset.Provider, "UI fixture", preset.For(preset.Provider), false, "UI fixture runtime", "45", "90", "UI test fixture only — no hardware measurements.") { SetupSource = "UI fixture" });
+                    appStorage.AddNote(new(DateTimeOffset.Now, preset.Name, preset.Executable, preset.Provider, "UI fixture", preset.For(preset.Provider), false, "UI fixture runtime", "45", "90", "UI test fixture only — no hardware measurements.") { SetupSource = "UI fixture" });
                     foreach (bool light in new[] { false, true })
                     {
-                        using var notes = new NotesForm(storage2, preset, "UI fixture", "UI fixture runtime", light, false);
+                        using var notes = new NotesForm(appStorage, preset, "UI fixture", "UI fixture runtime", light, false);
                         notes.Show(main);
                         notes.Refresh();
                         using var image = new Bitmap(notes.Width, notes.Height);
