@@ -181,10 +181,10 @@ public sealed partial class MainForm : Form
             {
                 foreach (Form form in Application.OpenForms)
                 {
-                    if (form == recovery || !(form is Form formView && formView.IsDialog())) continue;
+                    if (form == recovery || !form.Modal) continue;
                     observedDialog = true;
-                    formView.DialogResult = DialogResult.OK;
-                    formView.Close();
+                    form.DialogResult = DialogResult.OK;
+                    form.Close();
                 }
             };
             dismiss.Start();
@@ -215,7 +215,6 @@ public sealed partial class MainForm : Form
             AllowClose = true;
             Close();
         }
-        await Task.CompletedTask;
     }
 
     void InitializeWindowPlacement()

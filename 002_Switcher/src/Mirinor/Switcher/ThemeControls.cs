@@ -39,9 +39,6 @@ internal static class WindowTheme
 
 internal static class FormExtensions
 {
-    /// <summary>Whether a form is shown modally.</summary>
-    internal static bool IsDialog(this Form form) => form.Modal;
-
     /// <summary>
     /// Draws the control as it shows on screen, children included: Mono's DrawToBitmap paints
     /// only the control itself.
