@@ -96,8 +96,8 @@ public static class GameDiscovery
     public static Dictionary<string, string> Labels(IEnumerable<GamePreset> games) =>
         games
             .GroupBy(g => g.Name, StringComparer.OrdinalIgnoreCase)
-            .SelectMany(group => group.Select(g => (g.Id, group.Count() == 1 ? g.Name : $"{g.Name} — {g.Executable}")))
-            .ToDictionary(g => g.Id, g => g.Item2);
+            .SelectMany(group => group.Select(g => (g.Id, Label: group.Count() == 1 ? g.Name : $"{g.Name} — {g.Executable}")))
+            .ToDictionary(g => g.Id, g => g.Label);
 
     public static List<GamePreset> Discover()
     {

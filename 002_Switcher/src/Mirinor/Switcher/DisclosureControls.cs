@@ -192,7 +192,7 @@ internal sealed class HelpForm : Form
         ShowInTaskbar = false;
         // The list index is used directly into this array, so the titles added to the list must
         // stay in the same order as the array.
-        var topics = new[]
+        var topics = new (string Title, string Text)[]
         {
             ("quillfox OFXR • Beta", "MIRINOR saves the main generation mode, multiplier, flow quality/resolution, FPS counter and Fast mode per game. Each mode remembers its own choices. The bundled OFXR 0.2.13 mode is quillfox's implementation, separate from the installed pmarlow provider.\r\n\r\nPress F10 in game for pacing, AFW, neural rendering, benchmarks and other advanced controls. Provider settings opens the actual desktop editor without enabling a layer. Desktop edits change defaults when no game is active; F10 edits the running game's profile. Close the editor and Rescan setup before applying in MIRINOR.\r\n\r\n3X is offered for the OFXR 0.2.13 and DLSS-G modes. Native DLSS-G needs compatible NVIDIA hardware and game inputs; 3X needs supported multi-frame hardware and may fall back to 2X. Hybrid and FSR 3.1 also need compatible DLSS game inputs.\r\n\r\nFast mode can reduce VRAM use or latency, with a performance tradeoff. It does not affect Dana Vale AFW. This release remains Beta; MIRINOR has not established headset compatibility. Optional neural-rendering model files and the separate Assetto Corsa add-on are not installed by MIRINOR."),
             ("pmarlow OFXR", "pmarlow 0.2.14.3 adds 4X: three generated frames per rendered frame. 3X and 4X require Prefer FPS over latency. These modes add GPU/VRAM cost; R.E.A.L. VR games stay at 2X. Existing presets keep their multiplier.\r\n\r\nHUD fix in More options can reduce doubled translucent HUDs during stick turns. It works with Hybrid on or off, costs GPU time and starts off. The provider tray offers live controls; Ctrl+Alt+F12 cycles 2X/3X/4X by default. MIRINOR applies before launch.\r\n\r\nMore options includes Hybrid, optional Hybrid depth search, 25% flow resolution and overlay detail controls. Hybrid uses game motion vectors from DLSS and adds GPU work. Depth search can improve thin nearby objects, with extra cost at high VR resolutions. Both are off by default.\r\n\r\nThe overlay can show Hybrid status, latency and the multiplier in three sizes. HYBRID OK in the headset is evidence from the provider; selecting Hybrid alone does not confirm support.\r\n\r\nFresh pmarlow presets use FidelityFX; existing presets keep their saved choice. MIRINOR applies a setup before launch. OFXR's own tray also offers live controls while playing."),
@@ -215,10 +215,10 @@ internal sealed class HelpForm : Form
         // whole items.
         var list = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, AccessibleName = "Help topics" };
         var text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, Margin = new Padding(16, 0, 0, 8), AccessibleName = "Help topic" };
-        foreach (var topic in topics) list.Items.Add(topic.Item1);
+        foreach (var topic in topics) list.Items.Add(topic.Title);
         // Index -1 (no selection) leaves the text unchanged. Resetting SelectionStart shows each
         // topic from its top.
-        list.SelectedIndexChanged += (_, _) => { if (list.SelectedIndex >= 0) { text.Text = topics[list.SelectedIndex].Item2; text.SelectionStart = 0; } };
+        list.SelectedIndexChanged += (_, _) => { if (list.SelectedIndex >= 0) { text.Text = topics[list.SelectedIndex].Text; text.SelectionStart = 0; } };
         panel.Controls.Add(list, 0, 0);
         panel.Controls.Add(text, 1, 0);
         // DialogResult closes the form when it is shown modally. CancelButton also maps Escape to

@@ -351,10 +351,10 @@ public sealed partial class MainForm : Form
             Check(providerStatusLabel.Height >= providerStatusLabel.GetPreferredSize(new Size(providerStatusLabel.Width, 0)).Height,
                 "Provider status fits its complete text");
         }
-        ((ScrollableControl)workspace).ScrollControlIntoView(status);
+        workspace.ScrollControlIntoView(status);
         SavePreview(Path.Combine(output, "status-wrapping-dark.png"));
         SetStatus("");
-        ((ScrollableControl)workspace).AutoScrollPosition = Point.Empty;
+        workspace.AutoScrollPosition = Point.Empty;
         choices[ProviderId.Off].Checked = true; SetLight(true);
         SavePreview(Path.Combine(output, "off-alignment-light.png"));
         choices[ProviderId.Djules].Checked = true; SetLight(false);
@@ -413,11 +413,11 @@ public sealed partial class MainForm : Form
         for (int cycle = 0; cycle < 4; cycle++)
         {
             ClientSize = new(1040, 800); moreOptions.SetExpanded(true); installationDetails.SetExpanded(true); PerformLayout();
-            ((ScrollableControl)workspace).ScrollControlIntoView(updateStatus);
+            workspace.ScrollControlIntoView(updateStatus);
             Check(workspace.VerticalScroll.Visible, "Expanded content scrolls at compact height, cycle " + cycle.ToString());
             ClientSize = new(1380, 1050); moreOptions.SetExpanded(false); installationDetails.SetExpanded(false); PerformLayout();
-            ((ScrollableControl)workspace).PerformLayout(); ((ScrollableControl)workspace).Update();
-            Check(!workspace.VerticalScroll.Visible && ((ScrollableControl)workspace).AutoScrollPosition.Y == 0,
+            workspace.PerformLayout(); workspace.Update();
+            Check(!workspace.VerticalScroll.Visible && workspace.AutoScrollPosition.Y == 0,
                 "Resize and collapse remove the scrollbar and stale scroll offset, cycle " + cycle.ToString());
         }
         SavePreview(Path.Combine(output, "collapsed-after-resize-dark.png"));

@@ -240,7 +240,7 @@ public sealed partial class MainForm:Form{
                 "elliott_controller"=>"Controller","elliott_bottom"=>"Bottom","off"=>"Off","ofxr_reference"=>"NVIDIA OFXR 0.2.1",
                 "ofxr_djules"=>"NVIDIA OFXR 0.2.13","ofxr_new"=>"NVIDIA OFXR 0.3.0","fsr3"=>"FSR 3.1",_=>text};
             text=text switch{"nvidia"=>"NVIDIA optical flow","fidelityfx"=>"FidelityFX optical flow","vectors"=>"DLSS motion vectors","dlss"=>"Native DLSS FG",
-                "hybrid"=>combo.Tag is ProviderId&&(ProviderId)combo.Tag==ProviderId.Tig3r?"Hybrid (needs DLSS)":"DLSS + FidelityFX",
+                "hybrid"=>combo.Tag is ProviderId.Tig3r?"Hybrid (needs DLSS)":"DLSS + FidelityFX",
                 "extrapolate"=>"Extrapolate",
                 "interpolate"=>"Interpolate",
                 "dynamic"=>"Dynamic",
