@@ -46,7 +46,7 @@ public sealed class Catalog
   /// <summary>
   /// Tig3r releases also need this exact settings contract, whatever their minimum version.
   /// </summary>
-  public bool Supports(CatalogRelease release)=>Version.Parse(release.MinimumSwitcherVersion)<=SwitcherVersion && (release.Provider!=ProviderId.Tig3r || release.SettingsContract=="tig3r-v663");
+  public bool Supports(CatalogRelease release)=>Version.Parse(release.MinimumSwitcherVersion)<=SwitcherVersion && (release.Provider!=ProviderId.Tig3r || release.SettingsContract==Tig3rConfiguration.Contract);
   public CatalogRelease Get(string key)
   {
     var r=Document.Releases.SingleOrDefault(r=>r.Key==key)??throw new InvalidDataException("This provider version has not been reviewed by MIRINOR.");

@@ -24,7 +24,7 @@ public static class CompatibilityChecks
 
     public static ToolkitTurboState ReadToolkit(GamePreset game, IReadOnlyList<LayerRegistration> layers)
     {
-        if (!layers.Any(l => l.View == 64 && l.Key == @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit"
+        if (!layers.Any(l => l.View == 64 && l.Key == OpenXrRegistry.OpenXr
            && l.LayerName == ToolkitLayer && l.Enabled))
             return new(false, "OpenXR Toolkit's 64-bit layer is disabled or not registered.");
         try
@@ -92,7 +92,7 @@ public static class CompatibilityChecks
                 return [new(false,
                     "VectorXR compatibility checks will be available after installation and setup.", false)];
             var issues = Evaluate(game, File.ReadAllText(vectorPath), ReadToolkit(game, layers));
-            if (layers.Count(l => l.Vector && l.View == 64 && l.Key == @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit") > 1)
+            if (layers.Count(l => l.Vector && l.View == 64 && l.Key == OpenXrRegistry.OpenXr) > 1)
                 issues.Add(new(true,
                     "Multiple 64-bit VectorXR registrations found. Repair the installation before applying.", false));
             return issues;

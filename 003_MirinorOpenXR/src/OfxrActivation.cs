@@ -14,9 +14,9 @@ public static class OfxrActivation
         CatalogRelease? release = null)
     {
         var active = layers.Where(r => r.Ofxr && r.Enabled &&
-            r.Key == @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit").ToArray();
+            r.Key == OpenXrRegistry.OpenXr).ToArray();
         var vulkan = layers.Where(r => r.Ofxr && r.Enabled &&
-            r.Key == @"SOFTWARE\Khronos\Vulkan\ImplicitLayers").ToArray();
+            r.Key == OpenXrRegistry.Vulkan).ToArray();
         // Accept one main OpenXR layer, at most one companion beside it, and at most one Vulkan
         // layer.
         if (active.Length is < 1 or > 2 || vulkan.Length > 1) return false;

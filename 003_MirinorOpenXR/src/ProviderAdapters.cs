@@ -67,7 +67,7 @@ public sealed class Tig3rAdapter : IProviderAdapter
     public void ValidateCapabilities(CatalogRelease release, EngineSettings settings)
     {
         // Only the tig3r-v663 settings contract is understood; any other contract is rejected.
-        if (release.Provider != Id || release.SettingsContract != "tig3r-v663")
+        if (release.Provider != Id || release.SettingsContract != Tig3rConfiguration.Contract)
             throw new InvalidDataException("This tig3rmast3r settings format requires a newer MIRINOR version.");
         if (settings.Method == "dlss" && !release.NativeDlss)
             throw new InvalidDataException("This release does not include DLSS frame generation.");

@@ -381,7 +381,7 @@ public sealed class SwitchCoordinator(
             throw new InvalidDataException("Recovery contains an unexpected file.");
         if (journal.PreviousTray is not null) verifyInstallation(journal.PreviousTray);
         if (journal.Registry.Any(c =>
-                !c.Before.Vector || c.Before.Key != "SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit" ||
+                !c.Before.Vector || c.Before.Key != OpenXrRegistry.OpenXr ||
                     c.Before.Value is not (0 or 1) || c.After is not (0 or 1)))
             throw new InvalidDataException("Recovery contains an unexpected registration.");
     }
