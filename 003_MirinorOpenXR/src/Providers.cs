@@ -8,8 +8,8 @@ public interface IProviderAdapter
     ProviderId Id { get; }
 
     /// <summary>
-    /// True when the managed Catalogue use step owns this asset. False means MIRINOR only prepares MIRINOR
-    /// settings and ownership records for an external provider's own documented install/uninstaller.
+    /// True when the provider's own official installer and uninstaller own this asset, and MIRINOR only
+    /// prepares its settings and recovery records. False means MIRINOR installs the catalog package itself.
     /// </summary>
     bool UsesOfficialInstaller { get; }
 
