@@ -51,7 +51,7 @@ def publish(out, source, version, key_id="trusted", key=None):
                 return ""
             return base64.b64encode(subprocess.run(["openssl", "dgst", "-sha256", "-sign", key], input=message, check=True, capture_output=True).stdout).decode()
         if key_id == "trusted":
-            xml = re.search(r'Xml = "([^"]*)"', read(os.path.join(ROOT, "001_part/src/ReleasePublicKey.cs")).decode()).group(1)
+            xml = re.search(r'Xml = "([^"]*)"', read(os.path.join(ROOT, "Mirinor.Updater/src/ReleasePublicKey.cs")).decode()).group(1)
             identity = sha256(xml.encode())
         else:
             identity = sha256(subprocess.run(["openssl", "pkey", "-in", key, "-pubout", "-outform", "DER"], check=True, capture_output=True).stdout)
@@ -65,7 +65,7 @@ def publish(out, source, version, key_id="trusted", key=None):
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(description=__doc__, formatter_class=argparse.RawDescriptionHelpFormatter)
     parser.add_argument("out")
-    parser.add_argument("--from", dest="source", default=os.path.join(ROOT, "002_Switcher/bin/Debug/net48"))
+    parser.add_argument("--from", dest="source", default=os.path.join(ROOT, "Mirinor.Switcher/bin/Debug/net48"))
     parser.add_argument("--version", default=None)
     parser.add_argument("--key-id", choices=["trusted", "own", "unsigned"], default="trusted")
     args = parser.parse_args()

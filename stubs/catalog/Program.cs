@@ -33,7 +33,7 @@ for (int i = 1; i + 2 < args.Length; i += 3)
     Run("openssl", "dgst", "-sha256", "-sign", Path.Combine(repo, "stubs", "catalog", "catalog-signing-key.pem"), "-out", signature, message);
     string envelope = Json.Write(new SignedDocument(payload, Convert.ToBase64String(File.ReadAllBytes(signature))));
     // The app's own check, with the public key it embeds.
-    _ = new Catalog(envelope, File.ReadAllText(Path.Combine(repo, "002_Switcher", "catalog", "trust-public.pem")));
+    _ = new Catalog(envelope, File.ReadAllText(Path.Combine(repo, "Mirinor.Switcher", "catalog", "trust-public.pem")));
     File.WriteAllText(Path.Combine(output, args[i + 2]), envelope);
 }
 

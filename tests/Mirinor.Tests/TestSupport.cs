@@ -18,7 +18,7 @@ internal static class TestSupport
     /// <summary>The checkout's root; the build writes the stand-ins' packages and catalogs below it.</summary>
     internal static string Repository { get; } = FindRoot(AppContext.BaseDirectory);
     internal static string StandIns { get; } = Path.Combine(Repository, "stubs", "catalog", "out");
-    internal static string TrustKey { get; } = File.ReadAllText(Path.Combine(Repository, "002_Switcher", "catalog", "trust-public.pem"));
+    internal static string TrustKey { get; } = File.ReadAllText(Path.Combine(Repository, "Mirinor.Switcher", "catalog", "trust-public.pem"));
 
     private static string FindRoot(string folder) =>
         File.Exists(Path.Combine(folder, "Mirinor.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder)!);
