@@ -181,7 +181,9 @@ public static class OfxrConfiguration
         var lines = text.Replace("\r\n", "\n").Split('\n').ToList();
         var found = false;
         var inside = false;
-        var pending = new Dictionary<string, string>(changes, StringComparer.OrdinalIgnoreCase);
+        // Keys match in any letter case; pending loses each key once it is written.
+        var known = new Dictionary<string, string>(changes, StringComparer.OrdinalIgnoreCase);
+        var pending = new Dictionary<string, string>(known, StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < lines.Count; i++)
         {
             var t = lines[i].Trim();
@@ -203,8 +205,7 @@ public static class OfxrConfiguration
             // Comment lines and lines without '=' are left as they are.
             if (!inside || SafeFiles.StartsWithAny(t, ';', '#') || !t.Contains('=')) continue;
             var key = t[..t.IndexOf('=')].Trim();
-            var value = changes.FirstOrDefault(c => c.Key.Equals(key, StringComparison.OrdinalIgnoreCase)).Value;
-            if (value is null) continue;
+            if (!known.TryGetValue(key, out var value)) continue;
             lines[i] = $"{key}={value}";
             pending.Remove(key);
         }
